@@ -85,7 +85,7 @@ namespace AppDashboard.Services
                 // Written to the LSA secret, which Winlogon reads for AutoAdminLogon. No
                 // plaintext value is left lying in the registry, and the secret is the one
                 // that survives a reboot.
-                return StoreSecret(password) ? AutoLogonResult.Ok : AutoLogonResult.StoredInRegistry;
+                return StoreSecret(password) ? AutoLogonResult.Ok : AutoLogonResult.Failed;
             }
             catch
             {

@@ -208,7 +208,7 @@ public sealed class FixViewModel : ObservableObject
 
         // Only an IP-address input is copied onto the printer, trimmed of surrounding spaces;
         // other input kinds are validated but not written into the descriptor.
-        if (HasInput && _plan.Input!.Kind == FixInputKind.IpAddress && descriptor.Printer is not null)
+        if (HasInput && _plan.Input!.Kind == FixInputKind.Ip && descriptor.Printer is not null)
         {
             descriptor.Printer.HostAddress = InputValue.Trim();
         }

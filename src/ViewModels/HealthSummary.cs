@@ -11,9 +11,9 @@ public sealed record HealthSummary(RollupState State, string Title, string Sub)
     /// Statuses in.
     /// <list type="bullet">
     ///   <item>Empty configuration is its own guidance line; maintenance overrides every per-app
-    ///   verdict. Otherwise the rollup is <see cref="RollupState.Fail"/> if any app is
-    ///   Failed; <see cref="RollupState.Warn"/> if fewer apps are Running than exist; else
-    ///   <see cref="RollupState.Ok"/>.</item>
+    ///   verdict. Otherwise the rollup is <see cref="RollupState.Failed"/> if any app is
+    ///   Failed; <see cref="RollupState.Attention"/> if fewer apps are Running than exist; else
+    ///   <see cref="RollupState.Healthy"/>.</item>
     /// </list>
     /// </summary>
     public static HealthSummary Of(IReadOnlyCollection<AppStatus> apps, bool maintenance)
@@ -62,7 +62,7 @@ public sealed record HealthSummary(RollupState State, string Title, string Sub)
         {
             // With 1 failed, 3 running and 1 stopped this reads "1 app needs attention" over "3
             // running · 1 failed · 1 stopped".
-            return new(RollupState.Fail, failed != 1 ? $"{failed} apps need attention" : "1 app needs attention",
+            return new(RollupState.Failed, failed != 1 ? $"{failed} apps need attention" : "1 app needs attention",
                 string.Join(" · ", new[] { $"{running} running", $"{failed} failed" }.Concat(notRunning)));
         }
 
@@ -70,10 +70,10 @@ public sealed record HealthSummary(RollupState State, string Title, string Sub)
         // count, but adds no part to the sub-line.
         if (running < total)
         {
-            return new(RollupState.Warn, $"{running} of {total} running",
+            return new(RollupState.Attention, $"{running} of {total} running",
                 string.Join(" · ", notRunning.Append("checked just now")));
         }
 
-        return new(RollupState.Ok, "All apps running", attending);
+        return new(RollupState.Healthy, "All apps running", attending);
     }
 }

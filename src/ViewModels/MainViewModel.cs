@@ -911,7 +911,7 @@ public sealed class MainViewModel : ObservableObject, Services.WebPortal.IPortal
             foreach (var t in orphans)
                 Logger.Warn($"Elevated scheduled task '{t}' has no app on this dashboard. It has no schedule, so it starts nothing on its own; remove it from Windows Task Scheduler.", "Elevated launch");
 
-            Supervisor.Announce(new AppDashboard.Services.Alerts.AlertInfo(AppDashboard.Services.Alerts.AlertLevel.Attention,
+            Supervisor.Announce(new AppDashboard.Services.Alerts.AlertInfo(AppDashboard.Services.Alerts.AlertLevel.Warning,
                 $"{orphans.Count} leftover administrator task{(orphans.Count == 1 ? "" : "s")}",
                 $"Clinic Concierge found {orphans.Count} scheduled task{(orphans.Count == 1 ? "" : "s")} " +
                 "that used to start an app with administrator rights but no longer belongs to one. " +

@@ -129,7 +129,7 @@ public static class PointAndPrintPlanner
             + $"and changes only the number. The number is the part that matters: it is what separates a problem on this PC "
             + $"from a problem on the PC sharing the printer.",
             PrintErrorCatalog.All.Select(e => e.AsStep).ToList(),
-            addFlushStep: true);
+            isReference: true);
 
     /// <summary>
     /// The plan for "the point-and-print settings could not be read". It says almost nothing

@@ -63,7 +63,7 @@ public sealed record PointAndPrintPolicy(
     public bool DriverInstallRestricted => DriverInstall.Effective != 0;
 
     /// <summary>True when whatever is stopping it is something Windows would do on its own when no policy is set at all.</summary>
-    public bool RestrictionIsWindowsDefault => !DriverInstall.IsConfigured;
+    public bool RestrictionIsWindowsDefault => DriverInstall.Value is null;
 
     /// <summary>The settings that switch off a protection the 2021 updates brought in.</summary>
     public IReadOnlyList<PolicySetting> Weakened => Settings.Where(s => s.Effect == PolicyEffect.Weakened).ToList();
@@ -193,8 +193,8 @@ public sealed record PointAndPrintPolicy(
         Names.RestrictDriverInstallationToAdministrators,
         Keys.Display(Keys.PointAndPrint),
         v,
-        Default: 1,
-        Effect: v == 0 ? PolicyEffect.Weakened : PolicyEffect.Standard,
+        DefaultWhenAbsent: 1,
+        Effect: v == 0 ? PolicyEffect.Weakened : PolicyEffect.Protected,
         Meaning: v switch
         {
             0 => "Turned off. Anyone signed in here can install a printer driver from another PC, which is what the 2021 updates were issued to stop.",
@@ -206,8 +206,8 @@ public sealed record PointAndPrintPolicy(
         Names.NoWarningNoElevationOnInstall,
         Keys.Display(Keys.PointAndPrint),
         v,
-        Default: 0,
-        Effect: v is null or 0 ? PolicyEffect.Standard : PolicyEffect.Weakened,
+        DefaultWhenAbsent: 0,
+        Effect: v is null or 0 ? PolicyEffect.Protected : PolicyEffect.Weakened,
         Meaning: v is null or 0
             ? "Not set, so Windows warns and asks for an administrator before it installs a driver from another PC."
             : "Set, so Windows installs a driver from another PC with no warning and no administrator prompt. Paired with the setting above turned off, this is the exact combination PrintNightmare was exploited through.");
@@ -216,8 +216,8 @@ public sealed record PointAndPrintPolicy(
         Names.UpdatePromptSettings,
         Keys.Display(Keys.PointAndPrint),
         v,
-        Default: 0,
-        Effect: v is null or 0 ? PolicyEffect.Standard : PolicyEffect.Weakened,
+        DefaultWhenAbsent: 0,
+        Effect: v is null or 0 ? PolicyEffect.Protected : PolicyEffect.Weakened,
         Meaning: v is null or 0
             ? "Not set, so Windows warns and asks for an administrator before it updates a driver from another PC."
             : $"Set to {v}, so Windows updates a driver from another PC with no warning and no " +
@@ -227,7 +227,7 @@ public sealed record PointAndPrintPolicy(
         Names.Restricted,
         Keys.Display(Keys.PointAndPrint),
         v,
-        Default: 0,
+        DefaultWhenAbsent: 0,
         Effect: PolicyEffect.Inert,
         Meaning: v is null or 0
             ? "Not set. The Point and Print Restrictions policy is not switched on here."
@@ -238,7 +238,7 @@ public sealed record PointAndPrintPolicy(
         Names.TrustedServers,
         Keys.Display(Keys.PointAndPrint),
         v,
-        Default: 0,
+        DefaultWhenAbsent: 0,
         Effect: v is null or 0 ? PolicyEffect.Inert : PolicyEffect.Blocking,
         Meaning: v is null or 0
             ? "Not set. This PC will connect to a shared printer on any PC it can reach."
@@ -251,7 +251,7 @@ public sealed record PointAndPrintPolicy(
         Names.InForest,
         Keys.Display(Keys.PointAndPrint),
         v,
-        Default: 0,
+        DefaultWhenAbsent: 0,
         Effect: v is null or 0 ? PolicyEffect.Inert : PolicyEffect.Blocking,
         Meaning: v is null or 0
             ? "Not set. The PC sharing the printer does not have to be in a Windows domain."
@@ -262,7 +262,7 @@ public sealed record PointAndPrintPolicy(
         Names.PackagePointAndPrintOnly,
         Keys.Display(Keys.Printers),
         v,
-        Default: 0,
+        DefaultWhenAbsent: 0,
         Effect: v is null or 0 ? PolicyEffect.Inert : PolicyEffect.Blocking,
         Meaning: v is null or 0
             ? "Not set. This PC will accept either kind of printer driver from another PC."
@@ -273,7 +273,7 @@ public sealed record PointAndPrintPolicy(
         Names.PackagePointAndPrintServerList,
         Keys.Display(Keys.Printers),
         v,
-        Default: 0,
+        DefaultWhenAbsent: 0,
         Effect: v is null or 0 ? PolicyEffect.Inert : PolicyEffect.Blocking,
         Meaning: v is null or 0
             ? "Not set. Package drivers may come from any PC this one can reach."
@@ -284,8 +284,8 @@ public sealed record PointAndPrintPolicy(
         Names.CopyFilesPolicy,
         Keys.Display(Keys.Printers),
         v,
-        Default: null,
-        Effect: v switch { 1 => PolicyEffect.Standard, null => PolicyEffect.Unknown, _ => PolicyEffect.Inert },
+        DefaultWhenAbsent: null,
+        Effect: v switch { 1 => PolicyEffect.Protected, null => PolicyEffect.Unstated, _ => PolicyEffect.Inert },
         Meaning: v switch
         {
             1 => "Set to 1. The extra files a printer driver asks Windows to copy are limited to " +
@@ -299,8 +299,8 @@ public sealed record PointAndPrintPolicy(
         Names.RpcAuthnLevelPrivacyEnabled,
         Keys.Display(Keys.PrintControl),
         v,
-        Default: 1,
-        Effect: v == 0 ? PolicyEffect.Weakened : PolicyEffect.Standard,
+        DefaultWhenAbsent: 1,
+        Effect: v == 0 ? PolicyEffect.Weakened : PolicyEffect.Protected,
         Meaning: v switch
         {
             0 => "Turned off. This PC no longer insists on an encrypted connection to the PC " +

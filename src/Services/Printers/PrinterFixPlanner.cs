@@ -69,9 +69,9 @@ public static class PrinterFixPlanner
         var host = UncHost(unc);
 
         return new FixPlan(
-            Headline: $"Reconnect {unc}",
-            ProblemSummary: $"{f.Headline} It is shared from {host}, so this PC's own link to it is the part worth rebuilding first.",
-            ActionDetails: new[]
+            Title: $"Reconnect {unc}",
+            Problem: $"{f.Headline} It is shared from {host}, so this PC's own link to it is the part worth rebuilding first.",
+            PreviewSteps: new[]
             {
                 $"Check that {host} is reachable, and stop if it is not.",
                 $"Disconnect {unc} from this PC, then connect to it again.",
@@ -85,10 +85,10 @@ public static class PrinterFixPlanner
                 $"Choose Add device, then find the printer shared from {host} and add it back.",
                 "If Windows asks for an administrator to install the driver, this PC restricts that, and your IT contact will need to do it.",
             },
-            CanFixAutomatically: true,
-            RequiresConsent: false,
+            AutoFixAvailable: true,
+            LeadWithGuided: false,
             Descriptor: new FixDescriptor { Kind = FixKind.PrinterRefreshSharedConnection, Printer = new PrinterFixArgs { Unc = unc } },
-            ButtonLabelOverride: "Reconnect this printer");
+            Input: null, AutoFixButtonText: "Reconnect this printer");
     }
 
     private static FixPlan PlanPrintSystem(PrinterFinding f)
@@ -108,9 +108,9 @@ public static class PrinterFixPlanner
         }
 
         return new FixPlan(
-            Headline: "Start the Windows print system",
-            ProblemSummary: f.Headline,
-            ActionDetails: new[]
+            Title: "Start the Windows print system",
+            Problem: f.Headline,
+            PreviewSteps: new[]
             {
                 "Start the Windows print system (the Print Spooler service).",
                 "Confirm it stays running, then check your printers again.",
@@ -121,10 +121,10 @@ public static class PrinterFixPlanner
                 "Find Print Spooler in the list, right-click it, and choose Start.",
                 "If it will not start, or stops again on its own, the PC needs a restart.",
             },
-            CanFixAutomatically: true,
-            RequiresConsent: false,
+            AutoFixAvailable: true,
+            LeadWithGuided: false,
             Descriptor: new FixDescriptor { Kind = FixKind.PrinterStartSpooler, Printer = new PrinterFixArgs() },
-            ButtonLabelOverride: "Start the print system");
+            Input: null, AutoFixButtonText: "Start the print system");
     }
 
     private static FixPlan PlanOffline(PrinterFinding f, InstalledPrinter? match)
@@ -165,9 +165,9 @@ public static class PrinterFixPlanner
         // Here match is non-null, so name is the Windows printer name the resume fix acts on, not
         // the display name.
         return new FixPlan(
-            Headline: $"Bring {name} back online",
-            ProblemSummary: f.Headline,
-            ActionDetails: new[]
+            Title: $"Bring {name} back online",
+            Problem: f.Headline,
+            PreviewSteps: new[]
             {
                 $"Clear the \"Use Printer Offline\" setting on {name} in Windows.",
                 "Confirm Windows shows the printer as online again.",
@@ -179,14 +179,14 @@ public static class PrinterFixPlanner
                 "Open the Printer menu and clear the check next to \"Use Printer Offline\".",
                 "Send a test page to confirm it prints.",
             },
-            CanFixAutomatically: true,
-            RequiresConsent: false,
+            AutoFixAvailable: true,
+            LeadWithGuided: false,
             Descriptor: new FixDescriptor
             {
                 Kind = FixKind.PrinterResumeOffline,
                 Printer = new PrinterFixArgs { PrinterName = name },
             },
-            ButtonLabelOverride: "Let Concierge fix it");
+            Input: null, AutoFixButtonText: "Let Concierge fix it");
     }
 
     private static FixPlan PlanError(PrinterFinding f, InstalledPrinter? match)
@@ -214,19 +214,19 @@ public static class PrinterFixPlanner
         // Consent is required because the reset drops waiting jobs for every printer on the PC,
         // not just this one.
         return new FixPlan(
-            Headline: $"Get {name} printing again",
-            ProblemSummary: f.Headline,
-            ActionDetails: new[]
+            Title: $"Get {name} printing again",
+            Problem: f.Headline,
+            PreviewSteps: new[]
             {
                 "Stop the Windows print system, remove any waiting print jobs, and start it again.",
                 "This clears documents waiting on every printer on this PC; they will need to be sent again.",
                 "Clear the jam first: this does not fix the printer, it only clears a queue left stuck behind one.",
             },
             GuidedSteps: PhysicalRemedy(errorState, name, withQueueHint: true),
-            CanFixAutomatically: true,
-            RequiresConsent: true,
+            AutoFixAvailable: true,
+            LeadWithGuided: true,
             Descriptor: descriptor,
-            ButtonLabelOverride: "Clear the print queue");
+            Input: null, AutoFixButtonText: "Clear the print queue");
     }
 
     /// <summary>
@@ -328,12 +328,12 @@ public static class PrinterFixPlanner
         // PreviousHostAddress stays null. A discovered connection has no TCP/IP address recorded
         // here to note for putting back.
         return new FixPlan(
-            Headline: $"Give {match.Name} a direct connection",
-            ProblemSummary: $"{f.Headline} It was found automatically on the network rather than set to a fixed address, so it stops working whenever that discovery does.",
-            ActionDetails: details,
+            Title: $"Give {match.Name} a direct connection",
+            Problem: $"{f.Headline} It was found automatically on the network rather than set to a fixed address, so it stops working whenever that discovery does.",
+            PreviewSteps: details,
             GuidedSteps: steps,
-            CanFixAutomatically: true,
-            RequiresConsent: true,
+            AutoFixAvailable: true,
+            LeadWithGuided: true,
             Descriptor: new FixDescriptor
             {
                 Kind = FixKind.PrinterCorrectTcpPortAddress,
@@ -345,11 +345,11 @@ public static class PrinterFixPlanner
                 },
             },
             Input: new FixInput(
-                Label: "Printer's on-screen IP address",
-                Value: lastSeen ?? "",
-                Kind: FixInputKind.IPv4,
-                CurrentValueLabel: "Windows last saw it at:"),
-            ButtonLabelOverride: "Use this address");
+                Prompt: "Printer's on-screen IP address",
+                Placeholder: lastSeen ?? "",
+                Kind: FixInputKind.Ip,
+                PlaceholderLabel: "Windows last saw it at:"),
+            AutoFixButtonText: "Use this address");
     }
 
     /// <summary>
@@ -409,9 +409,9 @@ public static class PrinterFixPlanner
                 doing.Add("Only this printer is changed.");
 
             return new FixPlan(
-                Headline: $"Reconnect {match.Name}",
-                ProblemSummary: f.Headline,
-                ActionDetails: doing,
+                Title: $"Reconnect {match.Name}",
+                Problem: f.Headline,
+                PreviewSteps: doing,
                 GuidedSteps: new[]
                 {
                     "Check that the printer is powered on and its screen shows Ready.",
@@ -421,16 +421,16 @@ public static class PrinterFixPlanner
                         ? "Enter that address below and let Concierge update Windows."
                         : $"If that address is different from {target}, enter it below and let Concierge update Windows.",
                 },
-                CanFixAutomatically: true,
-                RequiresConsent: true,
+                AutoFixAvailable: true,
+                LeadWithGuided: true,
                 Descriptor: action,
                 // Seed the current address, or leave the field empty when that address was inferred.
                 Input: new FixInput(
-                    Label: "Printer's on-screen IP address",
-                    Value: match.HostAddressInferred ? "" : target,
-                    Kind: FixInputKind.IPv4,
-                    CurrentValueLabel: "Current address:"),
-                ButtonLabelOverride: "Update the printer's address");
+                    Prompt: "Printer's on-screen IP address",
+                    Placeholder: match.HostAddressInferred ? "" : target,
+                    Kind: FixInputKind.Ip,
+                    PlaceholderLabel: "Current address:"),
+                AutoFixButtonText: "Update the printer's address");
         }
 
         // Without a TCP/IP match, the text names the expected IP, then its UNC path, then the
@@ -455,7 +455,7 @@ public static class PrinterFixPlanner
             });
         }
 
-        // Each case's guard sends a TCP/IP printer with a blank IP, or a shared or unknown one
+        // Each case's guard sends a TCP/IP printer with a blank IP, or a shared one (by host or IP)
         // with a blank UNC, to the default guidance.
         switch (prs.Kind)
         {
@@ -504,22 +504,22 @@ public static class PrinterFixPlanner
                 // No consent is asked because this only adds a new port and printer; nothing
                 // already installed is changed.
                 return new FixPlan(
-                    Headline: $"Add {displayName}",
-                    ProblemSummary: f.Headline,
-                    ActionDetails: new[]
+                    Title: $"Add {displayName}",
+                    Problem: f.Headline,
+                    PreviewSteps: new[]
                     {
                         $"Create a Standard TCP/IP port for {prs.Ip} (port 9100) if one does not exist.",
                         $"Add a printer named \"{displayName}\" on that port using the \"{driver}\" driver.",
                     },
                     GuidedSteps: steps,
-                    CanFixAutomatically: true,
-                    RequiresConsent: false,
+                    AutoFixAvailable: true,
+                    LeadWithGuided: false,
                     Descriptor: descriptor,
-                    ButtonLabelOverride: "Add this printer");
+                    Input: null, AutoFixButtonText: "Add this printer");
             }
 
             // --- Shared printer: reconnect using its UNC path. ---
-            case PrinterConnectionKind.UncShared or PrinterConnectionKind.Unknown
+            case PrinterConnectionKind.UncHost or PrinterConnectionKind.UncIp
                 when !string.IsNullOrWhiteSpace(prs.Unc):
             {
                 // The case guard has already rejected a blank UNC.
@@ -533,9 +533,9 @@ public static class PrinterFixPlanner
                 };
 
                 return new FixPlan(
-                    Headline: $"Reconnect {unc}",
-                    ProblemSummary: f.Headline,
-                    ActionDetails: new[]
+                    Title: $"Reconnect {unc}",
+                    Problem: f.Headline,
+                    PreviewSteps: new[]
                     {
                         $"Reconnect the shared printer {unc}.",
                         "Windows pulls the driver from the host, so nothing needs to be installed here first.",
@@ -547,10 +547,10 @@ public static class PrinterFixPlanner
                         $"    {unc}",
                         "If Windows asks, allow it to install the printer.",
                     },
-                    CanFixAutomatically: true,
-                    RequiresConsent: false,
+                    AutoFixAvailable: true,
+                    LeadWithGuided: false,
                     Descriptor: descriptor,
-                    ButtonLabelOverride: "Reconnect this printer");
+                    Input: null, AutoFixButtonText: "Reconnect this printer");
             }
 
             // --- Nothing to build from automatically. ---
@@ -589,14 +589,14 @@ public static class PrinterFixPlanner
     {
         // Nothing to run from here: the plan names the problem and lists the steps for a person.
         return new FixPlan(
-            Headline: $"Troubleshoot {f.DisplayName}",
-            ProblemSummary: problem,
-            ActionDetails: System.Array.Empty<string>(),
+            Title: $"Troubleshoot {f.DisplayName}",
+            Problem: problem,
+            PreviewSteps: System.Array.Empty<string>(),
             GuidedSteps: steps,
-            CanFixAutomatically: false,
-            RequiresConsent: true,
+            AutoFixAvailable: false,
+            LeadWithGuided: true,
             Descriptor: null,
-            ButtonLabelOverride: "Let Concierge fix it");
+            Input: null, AutoFixButtonText: "Let Concierge fix it");
     }
 
     /// <summary>

@@ -70,7 +70,7 @@ namespace AppDashboard.Services.Printers
                 .OrderByDescending(f => f.Advisory ? 0 : 1)
                 .ThenBy(f => f.DisplayName, StringComparer.OrdinalIgnoreCase)
                 .Select(f => new Problem(f.DisplayName, f.Headline,
-                    f.Advisory ? ProblemSeverity.Advisory : ProblemSeverity.Warning,
+                    f.Advisory ? ProblemSeverity.Advisory : ProblemSeverity.Blocking,
                     () => PrinterFixPlanner.Plan(f, inventory.Printers, inventory.Drivers)))
                 .ToList();
         }

@@ -87,7 +87,7 @@ namespace AppDashboard.Services.Troubleshooting
 
             if (present.Count == 0) return "The fix instructions are missing their parameters.";
             if (present.Count > 1) return "The fix instructions carry parameters for more than one kind of fix.";
-            // Example: Kind PrinterSetDefault with only ElevatedLaunch set fails here, since its
+            // Example: Kind PrinterResumeOffline with only ElevatedLaunch set fails here, since its
             // domain is Printer.
             if (present[0] != expected) return "The fix instructions carry parameters that do not belong to that action.";
 

@@ -211,7 +211,7 @@ public static class FixRunner
             var fitness = descriptor.Validate();
             if (fitness != null) return FixResult.Fail(fitness);
 
-            if (descriptor.Kind == FixKind.None)
+            if (descriptor.Kind == FixKind.GuidedOnly)
                 return FixResult.Fail("This problem has no automatic fix.");
 
             var domain = FixKinds.DomainOf(descriptor.Kind);
