@@ -1,0 +1,17 @@
+using System.Text.Json.Serialization;
+
+namespace AppDashboard.Models;
+
+/// <summary>
+/// One platform's download in the update manifest.
+/// </summary>
+public sealed class UpdatePlatform
+{
+    /// <summary>Where the installer is downloaded from.</summary>
+    [JsonPropertyName("url")] public string Url { get; set; } = "";
+
+    /// <summary>
+    /// The installer's SHA-256 as hex. Null when the manifest gives none.
+    /// </summary>
+    [JsonPropertyName("sha256")] public string? Sha256 { get; set; }
+}
