@@ -5,11 +5,11 @@ namespace AppDashboard.Tests;
 public class LoggerTests
 {
     [Fact]
-    public void Lines_from_two_threads_land_whole_in_todays_file()
+    public async Task Lines_from_two_threads_land_whole_in_todays_file()
     {
         var a = Task.Run(() => { for (int i = 0; i < 200; i++) Logger.Info("alpha " + i, "ThreadA"); });
         var b = Task.Run(() => { for (int i = 0; i < 200; i++) Logger.Warn("beta " + i, "ThreadB"); });
-        Task.WaitAll(a, b);
+        await Task.WhenAll(a, b);
 
         var file = Path.Combine(Logger.Directory, $"concierge-{DateTime.Now:yyyy-MM-dd}.log");
         using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
