@@ -1,13 +1,130 @@
+using System.Diagnostics;
+
 namespace AppDashboard.Services;
 
 /// <summary>
-/// Restarts the dashboard when its heartbeat stops, from a scheduled task. Placeholder until the
-/// watchdog is written.
+/// Restarts the dashboard when its heartbeat stops. A scheduled task for the signed-in user runs
+/// this program with <c>--watchdog</c> every few minutes; that run judges the heartbeat, starts the
+/// dashboard again if it is dead, and exits.
 /// </summary>
 public static class Watchdog
 {
-    /// <summary>The <c>--watchdog</c> mode.</summary>
-    public static void Run() => throw new NotImplementedException();
-    public static void Install() => throw new NotImplementedException();
-    public static void Uninstall() => throw new NotImplementedException();
+    /// <summary>Six missed beats (a minute) before the heartbeat counts as stale.</summary>
+    internal static readonly TimeSpan StaleAfter = Heartbeat.Interval * 6;
+
+    private const int EveryMinutes = 5;
+    private const int SchtasksTimeoutMs = 30_000;
+
+    /// <summary>
+    /// The <c>--watchdog</c> mode. Starts the dashboard only when its heartbeat is stale, no update is
+    /// still applying and no dashboard process in this session is answering. Never throws.
+    /// </summary>
+    public static void Run()
+    {
+        try
+        {
+            if (!NeedsRestart(Heartbeat.Path, DateTime.UtcNow) || UpdateLock.IsActive() || DashboardAnswering())
+                return;
+
+            var exe = Environment.ProcessPath;
+            if (string.IsNullOrEmpty(exe)) return;
+            Logger.Warn("The dashboard's heartbeat stopped and no dashboard is answering; starting it again.", "Watchdog");
+            Process.Start(exe)?.Dispose();
+        }
+        catch (Exception ex)
+        {
+            Logger.Warn("The watchdog could not restart the dashboard: " + ex.Message, "Watchdog");
+        }
+    }
+
+    /// <summary>
+    /// True when the heartbeat at <paramref name="heartbeatPath"/> is older than <see cref="StaleAfter"/>
+    /// at <paramref name="utcNow"/>. No heartbeat is no opinion, so it never asks for a restart.
+    /// </summary>
+    internal static bool NeedsRestart(string heartbeatPath, DateTime utcNow)
+    {
+        var last = Heartbeat.LastBeatUtc(heartbeatPath);
+        return last is not null && utcNow - last.Value > StaleAfter;
+    }
+
+    /// <summary>
+    /// Another process of this program in this session that answers. This watchdog run is one of the
+    /// same name, so it is left out; one that cannot be asked counts as answering.
+    /// </summary>
+    private static bool DashboardAnswering()
+    {
+        using var me = Process.GetCurrentProcess();
+        foreach (var p in Process.GetProcessesByName(me.ProcessName))
+        {
+            using (p)
+            {
+                try
+                {
+                    if (p.Id != me.Id && p.SessionId == me.SessionId && p.Responding) return true;
+                }
+                catch
+                {
+                    return true;
+                }
+            }
+        }
+        return false;
+    }
+
+    /// <summary>Creates (or replaces) the scheduled task. A failure is logged.</summary>
+    public static void Install()
+    {
+        var exe = Environment.ProcessPath;
+        var error = string.IsNullOrEmpty(exe)
+            ? "the program's path is unknown"
+            : Schtasks("/Create", "/TN", AppPaths.WatchdogTaskName, "/TR", "\"" + exe + "\" --watchdog",
+                "/SC", "MINUTE", "/MO", EveryMinutes.ToString(), "/F");
+        if (error is not null)
+            Logger.Warn("Could not set up the watchdog: " + error, "Watchdog");
+    }
+
+    /// <summary>Deletes the scheduled task if there is one. A failure is logged.</summary>
+    public static void Uninstall()
+    {
+        if (Schtasks("/Query", "/TN", AppPaths.WatchdogTaskName) is not null) return;
+        var error = Schtasks("/Delete", "/TN", AppPaths.WatchdogTaskName, "/F");
+        if (error is null)
+            Logger.Info("Removed the watchdog task.", "Watchdog");
+        else
+            Logger.Warn("Could not remove the watchdog task: " + error, "Watchdog");
+    }
+
+    /// <summary>
+    /// Runs schtasks.exe hidden. Null when it exited 0, otherwise why not in plain words. Never throws.
+    /// </summary>
+    private static string? Schtasks(params string[] args)
+    {
+        try
+        {
+            var psi = new ProcessStartInfo
+            {
+                FileName = "schtasks.exe",
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardError = true,
+            };
+            foreach (var arg in args) psi.ArgumentList.Add(arg);
+
+            using var p = Process.Start(psi);
+            if (p is null) return "schtasks could not be started";
+            var stderr = p.StandardError.ReadToEndAsync();
+            if (!p.WaitForExit(SchtasksTimeoutMs))
+            {
+                try { p.Kill(); } catch { }
+                return "schtasks did not finish in time";
+            }
+            if (p.ExitCode == 0) return null;
+            var message = stderr.Wait(5_000) ? stderr.Result.Trim() : "";
+            return message.Length > 0 ? message : "schtasks ended with exit code " + p.ExitCode;
+        }
+        catch (Exception ex)
+        {
+            return "schtasks could not run: " + ex.Message;
+        }
+    }
 }
