@@ -5,6 +5,9 @@ namespace AppDashboard.Services.Printers;
 /// </summary>
 public sealed class PrinterFinding
 {
+    /// <param name="displayName">The Windows printer name, or the label port.</param>
+    /// <param name="headline">One sentence saying what is wrong, or that all is well.</param>
+    /// <param name="detail">What the finding is about: the port, or where a label port prints.</param>
     /// <param name="prs">The label port's .prs file; null for anything else.</param>
     public PrinterFinding(string displayName, PrinterState state, string headline, string detail, PrsPrinter? prs)
     {
@@ -33,11 +36,15 @@ public sealed class PrinterFinding
     /// <summary>A problem the printer keeps printing through, so only worth mentioning.</summary>
     public bool Advisory { get; init; }
 
+    /// <summary>
+    /// A label port whose matched Windows printer is itself offline or in error, so the trouble
+    /// is the device's rather than the port's.
+    /// </summary>
+    public bool IsDeviceProblem { get; init; }
+
     /// <summary>The Windows printer name, or the label port.</summary>
     public string Key => Prs?.PortLabel ?? DisplayName;
 
-    public bool NeedsAttention => State != PrinterState.Ok;
-
-    /// <summary>The device itself is in trouble, rather than how this PC is set up for it.</summary>
-    public bool IsDeviceProblem => State is PrinterState.Offline or PrinterState.Error or PrinterState.Unreachable;
+    /// <summary>Any state but Ok, and an advisory error too.</summary>
+    public bool NeedsAttention => State != PrinterState.Ok || Advisory;
 }

@@ -3,12 +3,29 @@ using AppDashboard.Services.Troubleshooting;
 namespace AppDashboard.Services.Printers;
 
 /// <summary>
-/// Runs each printer fix kind through its PrinterOps operation. Placeholder until the dispatch is
-/// written.
+/// Runs each printer fix kind through its PrinterOps operation, with the descriptor's printer
+/// arguments and its dry-run flag.
 /// </summary>
 public sealed class PrinterFixHandler : IFixHandler
 {
     public FixDomain Domain => FixDomain.Printer;
 
-    public FixResult Run(FixDescriptor descriptor) => throw new NotImplementedException();
+    public FixResult Run(FixDescriptor descriptor)
+    {
+        var d = descriptor.Printer;
+        if (d == null) return FixResult.Fail("The fix instructions are missing their parameters.");
+
+        var dryRun = descriptor.DryRun;
+        return descriptor.Kind switch
+        {
+            FixKind.PrinterResumeOffline => PrinterOps.ResumeOffline(d, dryRun),
+            FixKind.PrinterClearQueueRestartSpooler => PrinterOps.ClearQueueRestartSpooler(dryRun),
+            FixKind.PrinterCorrectTcpPortAddress => PrinterOps.CorrectTcpPortAddress(d, dryRun),
+            FixKind.PrinterAddTcpIp => PrinterOps.AddTcpIpPrinter(d, dryRun),
+            FixKind.PrinterAddUnc => PrinterOps.AddUncPrinter(d, dryRun),
+            FixKind.PrinterRefreshSharedConnection => PrinterOps.RefreshSharedConnection(d, dryRun),
+            FixKind.PrinterStartSpooler => PrinterOps.StartSpooler(dryRun),
+            _ => FixResult.Fail("This problem has no automatic fix."),
+        };
+    }
 }
