@@ -670,7 +670,9 @@ namespace AppDashboard.Services.Printers
         internal static bool SameIp(string? a, string? b)
         {
             if (string.IsNullOrWhiteSpace(a) || string.IsNullOrWhiteSpace(b)) return false;
-            if (IPAddress.TryParse(a.Trim(), out var ia) && IPAddress.TryParse(b.Trim(), out var ib))
+            // TryParse reads an octet with a leading zero as octal, so the zeros are dropped first.
+            static string Dec(string s) => Regex.Replace(s.Trim(), @"(?<=^|\.)0+(?=\d)", "");
+            if (IPAddress.TryParse(Dec(a), out var ia) && IPAddress.TryParse(Dec(b), out var ib))
                 return ia.Equals(ib);
             // When either side is a host name rather than an address, the texts are compared
             // ignoring case.
