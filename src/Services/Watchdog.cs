@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using AppDashboard.Services.ElevatedLaunch;
 
 namespace AppDashboard.Services;
 
@@ -13,7 +14,6 @@ public static class Watchdog
     internal static readonly TimeSpan StaleAfter = Heartbeat.Interval * 6;
 
     private const int EveryMinutes = 5;
-    private const int SchtasksTimeoutMs = 30_000;
 
     /// <summary>
     /// The <c>--watchdog</c> mode. Starts the dashboard only when its heartbeat is stale, no update is
@@ -94,37 +94,10 @@ public static class Watchdog
             Logger.Warn("Could not remove the watchdog task: " + error, "Watchdog");
     }
 
-    /// <summary>
-    /// Runs schtasks.exe hidden. Null when it exited 0, otherwise why not in plain words. Never throws.
-    /// </summary>
+    /// <summary>Null when schtasks exited 0, otherwise what it said. Never throws.</summary>
     private static string? Schtasks(params string[] args)
     {
-        try
-        {
-            var psi = new ProcessStartInfo
-            {
-                FileName = "schtasks.exe",
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardError = true,
-            };
-            foreach (var arg in args) psi.ArgumentList.Add(arg);
-
-            using var p = Process.Start(psi);
-            if (p is null) return "schtasks could not be started";
-            var stderr = p.StandardError.ReadToEndAsync();
-            if (!p.WaitForExit(SchtasksTimeoutMs))
-            {
-                try { p.Kill(); } catch { }
-                return "schtasks did not finish in time";
-            }
-            if (p.ExitCode == 0) return null;
-            var message = stderr.Wait(5_000) ? stderr.Result.Trim() : "";
-            return message.Length > 0 ? message : "schtasks ended with exit code " + p.ExitCode;
-        }
-        catch (Exception ex)
-        {
-            return "schtasks could not run: " + ex.Message;
-        }
+        var (exitCode, _, said) = ElevatedLaunchTask.Schtasks(args);
+        return exitCode == 0 ? null : said;
     }
 }
