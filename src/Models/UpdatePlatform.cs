@@ -9,9 +9,4 @@ public sealed class UpdatePlatform
 {
     /// <summary>Where the installer is downloaded from.</summary>
     [JsonPropertyName("url")] public string Url { get; set; } = "";
-
-    /// <summary>
-    /// The installer's SHA-256 as hex. Null when the manifest gives none.
-    /// </summary>
-    [JsonPropertyName("sha256")] public string? Sha256 { get; set; }
 }

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using AppDashboard.Models;
@@ -97,13 +96,6 @@ public sealed class UpdateService
                 response.EnsureSuccessStatusCode();
                 await using var file = File.Create(installer);
                 await response.Content.CopyToAsync(file, ct).ConfigureAwait(false);
-            }
-
-            if (!string.IsNullOrWhiteSpace(platform.Sha256))
-            {
-                using var read = File.OpenRead(installer);
-                if (!string.Equals(Convert.ToHexString(SHA256.HashData(read)), platform.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException("the downloaded installer does not match the SHA-256 the feed gives");
             }
 
             UpdateLock.Set(SetupHold);

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using AppDashboard.Models;
@@ -32,7 +31,6 @@ public class UpdateTests
         probe.Stop();
 
         var installer = "MZ this is no real Setup"u8.ToArray();
-        var goodSha = Convert.ToHexString(SHA256.HashData(installer));
         string manifest = "";
         int feedHits = 0, installerHits = 0;
         using var listener = new HttpListener();
@@ -52,11 +50,11 @@ public class UpdateTests
                 ctx.Response.Close();
             }
         });
-        string Manifest(string version, string sha) => JsonSerializer.Serialize(new
+        string Manifest(string version) => JsonSerializer.Serialize(new
         {
             version,
             notes = "Faster start.",
-            platforms = new Dictionary<string, object> { [UpdateService.PlatformKey] = new { url = prefix + "setup.exe", sha256 = sha } },
+            platforms = new Dictionary<string, object> { [UpdateService.PlatformKey] = new { url = prefix + "setup.exe" } },
         });
 
         UpdateHandoff? handedOff = null;
@@ -64,7 +62,7 @@ public class UpdateTests
         var updater = new UpdateService(settings, h => handedOff = h);
 
         // AutoUpdate off: the feed is not even read.
-        manifest = Manifest("9.0.0", goodSha);
+        manifest = Manifest("9.0.0");
         await updater.CheckAsync(default);
         Assert.Equal(0, feedHits);
 
@@ -83,19 +81,13 @@ public class UpdateTests
         await updater.CheckAsync(default);
         Assert.Equal(1, installerHits);
 
-        // A download that does not match the feed's SHA-256 fails before Setup.
-        manifest = Manifest("9.1.0", new string('0', 64));
-        await updater.CheckAsync(default);
-        Assert.Equal(2, installerHits);
-        Assert.Contains("Update to 9.1.0 failed: the downloaded installer does not match", TodaysLog());
-
         // The same or an older version downloads nothing.
-        manifest = Manifest("2.1", goodSha);
+        manifest = Manifest("2.1");
         await updater.CheckAsync(default);
-        manifest = Manifest("v1.9.0", goodSha);
+        manifest = Manifest("v1.9.0");
         await updater.CheckAsync(default);
-        Assert.Equal(5, feedHits);
-        Assert.Equal(2, installerHits);
+        Assert.Equal(4, feedHits);
+        Assert.Equal(1, installerHits);
 
         UpdateService.CleanupStale();
         Assert.Empty(Directory.GetFiles(UpdateService.UpdatesDir, "*Setup*"));
