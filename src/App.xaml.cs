@@ -146,6 +146,8 @@ public partial class App : Application
         _webServer = new WebServer(config.Settings, _vm, Dispatcher, _portalAuth);
         if (config.Settings.WebPortalEnabled)
             _webServer.Start();
+
+        _vm.AddFromPaths(e.Args);
     }
 
     /// <summary>

@@ -61,7 +61,7 @@ public sealed class Supervisor : IDisposable
         _context = SynchronizationContext.Current;
     }
 
-    /// <summary>Raised after any app's state or the maintenance flag changes.</summary>
+    /// <summary>Raised after any app's state or the maintenance flag changes, and once at the end of each cycle.</summary>
     public event Action? StateChanged;
 
     /// <summary>Crash, failure and stop alerts, and whatever is passed to <see cref="Announce"/>.</summary>
@@ -191,6 +191,7 @@ public sealed class Supervisor : IDisposable
             var runtimes = _runtimes.ToArray().Where(r => r != null).ToList();
             foreach (var gone in _tracks.Keys.Where(r => !runtimes.Contains(r)).ToList()) _tracks.Remove(gone);
             foreach (var rt in runtimes) Check(rt, now, launchNow: false);
+            Post(() => StateChanged?.Invoke());
         }
         catch (Exception ex)
         {

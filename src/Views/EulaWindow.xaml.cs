@@ -10,7 +10,7 @@ public partial class EulaWindow : Window
     public EulaWindow()
     {
         InitializeComponent();
-        TermsLink.NavigateUri = new Uri("https://vendor.example/software/eula/");
+        TermsLink.NavigateUri = new Uri(Services.Eula.PolicyUrl);
     }
 
     /// <summary>

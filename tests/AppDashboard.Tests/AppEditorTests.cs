@@ -102,4 +102,12 @@ public class AppEditorTests
         Assert.Null(catalog.Match("/nowhere/other.exe"));
         Assert.Null(catalog.Match(" "));
     }
+
+    [Fact]
+    public void With_no_feed_and_nothing_on_disk_the_shipped_seed_recognises_the_label_print_program()
+    {
+        var profile = new ProfileCatalog("").Match("/nowhere/RxLabelPrt.exe");
+        Assert.Equal("Label Print", profile?.Name);
+        Assert.Equal("crx-labelprint", profile?.Troubleshooter);
+    }
 }

@@ -184,6 +184,27 @@ public class SupervisorTests
     }
 
     [Fact]
+    public async Task StateChanged_arrives_on_every_cycle_while_an_app_runs_steadily()
+    {
+        var target = CopyOf("sleep");
+        try
+        {
+            var s = Fast();
+            var rt = new AppRuntime(new ManagedApp { Name = "Till", LaunchTarget = target, Arguments = "30" }, s);
+            using var sup = Watch(s, new ConcurrentQueue<AlertInfo>(), rt);
+            await Until(() => rt.Status == AppStatus.Running);
+
+            // From here on nothing about the app changes; the services rows still need a refresh each cycle.
+            var raised = 0;
+            sup.StateChanged += () => Interlocked.Increment(ref raised);
+            await Task.Delay(3500);
+            Assert.Equal(AppStatus.Running, rt.Status);
+            Assert.InRange(raised, 3, 5);
+        }
+        finally { KillAll(target); }
+    }
+
+    [Fact]
     public void Backoff_grows_to_the_cap_and_the_crash_loop_counts_only_its_window()
     {
         var s = new GlobalSettings

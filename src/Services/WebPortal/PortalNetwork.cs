@@ -25,8 +25,8 @@ public static class PortalNetwork
         // stacking duplicate rules.
         return RunElevated(
             $"http add urlacl url=http://+:{port}/ user=\"{user}\" & " +
-            $"advfirewall firewall delete rule name=\"{FirewallRule}\" & " +
-            $"advfirewall firewall add rule name=\"{FirewallRule}\" dir=in action=allow protocol=TCP " +
+            $"netsh advfirewall firewall delete rule name=\"{FirewallRule}\" & " +
+            $"netsh advfirewall firewall add rule name=\"{FirewallRule}\" dir=in action=allow protocol=TCP " +
             $"localport={port} profile=private,domain remoteip=localsubnet");
     }
 
@@ -35,7 +35,7 @@ public static class PortalNetwork
     {
         return RunElevated(
             $"http delete urlacl url=http://+:{port}/ & " +
-            $"advfirewall firewall delete rule name=\"{FirewallRule}\"");
+            $"netsh advfirewall firewall delete rule name=\"{FirewallRule}\"");
     }
 
     private static bool RunElevated(string netshArgs)
