@@ -68,6 +68,13 @@ namespace AppDashboard.Services
 
             try
             {
+                // Written to the LSA secret, which Winlogon reads for AutoAdminLogon. No
+                // plaintext value is left lying in the registry, and the secret is the one
+                // that survives a reboot. It is stored first, so a failure leaves autologon as
+                // it was instead of switched on with no password.
+                if (!StoreSecret(password))
+                    return AutoLogonResult.Failed;
+
                 using (var key = Registry.LocalMachine.OpenSubKey(WinlogonPath, writable: true))
                 {
                     if (key == null)
@@ -81,11 +88,7 @@ namespace AppDashboard.Services
                     // the LSA secret is the one that is read.
                     key.DeleteValue(SecretKey, throwOnMissingValue: false);
                 }
-
-                // Written to the LSA secret, which Winlogon reads for AutoAdminLogon. No
-                // plaintext value is left lying in the registry, and the secret is the one
-                // that survives a reboot.
-                return StoreSecret(password) ? AutoLogonResult.Ok : AutoLogonResult.Failed;
+                return AutoLogonResult.Ok;
             }
             catch
             {

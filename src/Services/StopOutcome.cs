@@ -33,8 +33,6 @@ public sealed record StopOutcome(
         // A recorded failure takes priority over the PID list.
         if (Failure != null)
             return "Stop failed: " + Failure;
-        // This line is also returned when Survivors is empty and Failure is null, including for
-        // NothingRunning, so check Stopped before calling.
-        return "Stop failed: PID " + pids + " is still running";
+        return Stopped ? "Stopped" : "Stop failed: PID " + pids + " is still running";
     }
 }

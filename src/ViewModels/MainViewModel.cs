@@ -770,10 +770,11 @@ public sealed class MainViewModel : ObservableObject, Services.WebPortal.IPortal
         // opens the app editor and presses Save. Anything that changes the command, or any sign the
         // task has gone missing or no longer starts, registers it again.
         var changed = !string.Equals(
-            before.Target.Trim(), (app.LaunchTarget ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
+            before.Target.Trim(), (app.LaunchTarget ?? "").Trim(), StringComparison.OrdinalIgnoreCase)
+            || before.Arguments != (app.Arguments ?? "") || before.WorkingDirectory != (app.WorkingDirectory ?? "");
 
         // Skips registration, and its consent prompt, only when admin rights were already on, the
-        // target is the same and the task check says it can still launch.
+        // command is the same and the task check says it can still launch.
         var healthy = before.NeedsAdmin && !changed
             && await Task.Run(() => AppDashboard.Services.ElevatedLaunch.ElevatedLaunchTask.Check(app)).ConfigureAwait(true) is { CanLaunch: true };
         if (healthy) return;
@@ -1026,15 +1027,16 @@ public sealed class MainViewModel : ObservableObject, Services.WebPortal.IPortal
             .ToList();
     }
 
-    /// <summary>What an app's "Run with administrator rights" choice and its launch target were
-    /// before the editor opened. The elevation task bakes both in, so a change to either means
+    /// <summary>What an app's "Run with administrator rights" choice and its launch command were
+    /// before the editor opened. The elevation task bakes them in, so a change to any means
     /// the task is stale and must be re-registered or torn down.</summary>
-    private readonly record struct ElevatedLaunchState(bool NeedsAdmin, string Target)
+    private readonly record struct ElevatedLaunchState(bool NeedsAdmin, string Target, string Arguments, string WorkingDirectory)
     {
-        public static ElevatedLaunchState Of(ManagedApp a) => new(a.NeedsAdmin, a.LaunchTarget ?? "");
+        public static ElevatedLaunchState Of(ManagedApp a) =>
+            new(a.NeedsAdmin, a.LaunchTarget ?? "", a.Arguments ?? "", a.WorkingDirectory ?? "");
         /// <summary>
         /// Used for new apps, which have no earlier task to keep or remove.
         /// </summary>
-        public static readonly ElevatedLaunchState None = new(false, "");
+        public static readonly ElevatedLaunchState None = new(false, "", "", "");
     }
 }

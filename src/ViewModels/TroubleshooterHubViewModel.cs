@@ -78,6 +78,7 @@ namespace AppDashboard.ViewModels
         private bool _showAll;
         private bool _isBusy;
         private bool _hasRun;
+        private int _runs;
 
         public ObservableCollection<TroubleshooterRowViewModel> Troubleshooters { get; } = new();
         public ObservableCollection<ProblemRowViewModel> Problems { get; } = new();
@@ -211,6 +212,10 @@ namespace AppDashboard.ViewModels
         private async Task RunAsync()
         {
             if (_chosen == null) return;
+            // The tool and run number are kept, because the person can step back or choose
+            // another tool while this run is awaited.
+            var tool = _chosen;
+            var run = ++_runs;
             IsBusy = true;
             // Cleared again so that a rescan replaces the list instead of appending to it.
             Problems.Clear();
@@ -219,16 +224,19 @@ namespace AppDashboard.ViewModels
             try
             {
                 // The diagnosis cannot be cancelled. Stepping back while it runs does not stop it.
-                found = await _chosen.DiagnoseAsync(CancellationToken.None);
+                found = await tool.DiagnoseAsync(CancellationToken.None);
             }
             catch (Exception ex)
             {
                 // Name the failure in the log rather than leaving no trail.
-                Logger.Warn($"Troubleshooter '{_chosen.Id}' could not finish: {ex.Message}", "Hub");
+                Logger.Warn($"Troubleshooter '{tool.Id}' could not finish: {ex.Message}", "Hub");
                 // A failed run ends like a run with no findings: the result stage shows with the
                 // tool's NothingFound text.
                 found = Array.Empty<Problem>();
             }
+
+            // A newer run has started since; its findings and busy flag are the ones shown.
+            if (run != _runs) return;
 
             // Problems are added before the flags flip, so the stage raised by the setters below
             // already sees the final count.

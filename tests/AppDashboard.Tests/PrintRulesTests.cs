@@ -46,6 +46,8 @@ public class PrintRulesTests
 
         var blocking = PointAndPrintPolicy.Build(new() { TrustedServers = 1 });
         Assert.Contains("currently empty", Assert.Single(blocking.Blocking).Meaning);
+        var packageOnly = Assert.Single(PointAndPrintPolicy.Build(new() { PackagePointAndPrintOnly = 1 }).Blocking);
+        Assert.Contains(@"\Printers\PackagePointAndPrint""", packageOnly.ReadCommand);
 
         var unset = PointAndPrintPolicy.Build(new());
         Assert.True(unset.DriverInstallRestricted && unset.RestrictionIsWindowsDefault);

@@ -25,6 +25,8 @@ public class RoutineAndSettingsTests
         Assert.Contains("<DaysOfWeek><Monday/><Wednesday/></DaysOfWeek>", xml);
         Assert.Contains("T07:05:00", xml);
         Assert.Contains("<RunLevel>HighestAvailable</RunLevel>", xml);
+        // The elevated task must not run the copy that any process of this user can rewrite.
+        Assert.DoesNotContain(Path.Combine(dir, routine.Id + ".cmd"), xml);
 
         // Failed saves no state, so a set with nothing enabled has no earlier task to remove.
         var off = new Routine { Enabled = false, Actions = routine.Actions };

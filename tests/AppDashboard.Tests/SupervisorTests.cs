@@ -89,6 +89,7 @@ public class SupervisorTests
             await Task.Delay(1500);
             Assert.Equal(AppStatus.Stopped, rt.Status);
             Assert.Empty(Pids(target));
+            Assert.Equal("Stopped", new ProcessController().Stop(rt.Model, TimeSpan.Zero).Describe());
         }
         finally { KillAll(target); }
     }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Security.Claims;
 using System.Security.Principal;
 
 namespace AppDashboard.Services.Platform;
@@ -47,9 +48,10 @@ public static class Elevation
             // The built-in Administrators SID is the same on every machine, so no domain SID is
             // passed.
             var admins = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-            // The token's group list still carries the Administrators SID when UAC filters it,
-            // which the role test misses.
-            return who.Groups is not null && who.Groups.Any(g => g.Value == admins.Value);
+            // When UAC filters the token, the Administrators SID stays in it as deny-only, which
+            // the role test and Groups (enabled groups only) miss; the claims still list it.
+            return who.Groups is not null && who.Groups.Any(g => g.Value == admins.Value)
+                || who.Claims.Any(c => c.Type == ClaimTypes.DenyOnlySid && c.Value == admins.Value);
         }
         catch
         {

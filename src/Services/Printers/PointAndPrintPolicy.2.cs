@@ -29,6 +29,7 @@ public sealed record PointAndPrintPolicy(
     {
         public const string PointAndPrint = @"SOFTWARE\Policies\Microsoft\Windows NT\Printers\PointAndPrint";
         public const string Printers = @"SOFTWARE\Policies\Microsoft\Windows NT\Printers";
+        public const string PackagePointAndPrint = @"SOFTWARE\Policies\Microsoft\Windows NT\Printers\PackagePointAndPrint";
         public const string PrintControl = @"System\CurrentControlSet\Control\Print";
 
         /// <summary>
@@ -74,7 +75,7 @@ public sealed record PointAndPrintPolicy(
     /// <summary>Reads the rules. Never throws, and leaves the HKEY_CURRENT_USER hive untouched.</summary>
     public static PointAndPrintPolicy Read()
     {
-        // Shared by ref across the three Open calls. One key that could not be opened marks the
+        // Shared by ref across the four Open calls. One key that could not be opened marks the
         // whole reading as failed, even when the other keys read fine.
         var failed = false;
         try
@@ -84,9 +85,10 @@ public sealed record PointAndPrintPolicy(
             // be found.
             using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             // Each Open catches its own error and only sets failed, so one unreadable key still
-            // lets the other two be read. A null key then gives null for every value read from it.
+            // lets the others be read. A null key then gives null for every value read from it.
             using var point = Open(hklm, Keys.PointAndPrint, ref failed);
             using var printers = Open(hklm, Keys.Printers, ref failed);
+            using var package = Open(hklm, Keys.PackagePointAndPrint, ref failed);
             using var print = Open(hklm, Keys.PrintControl, ref failed);
 
             return Build(new PointAndPrintRawValues
@@ -100,8 +102,8 @@ public sealed record PointAndPrintPolicy(
                 TrustedServers = Dword(point, Names.TrustedServers),
                 ServerList = Text(point, "ServerList"),
                 InForest = Dword(point, Names.InForest),
-                PackagePointAndPrintOnly = Dword(printers, Names.PackagePointAndPrintOnly),
-                PackagePointAndPrintServerList = Dword(printers, Names.PackagePointAndPrintServerList),
+                PackagePointAndPrintOnly = Dword(package, Names.PackagePointAndPrintOnly),
+                PackagePointAndPrintServerList = Dword(package, Names.PackagePointAndPrintServerList),
                 CopyFilesPolicy = Dword(printers, Names.CopyFilesPolicy),
                 RpcAuthnLevelPrivacyEnabled = Dword(print, Names.RpcAuthnLevelPrivacyEnabled),
 
@@ -260,7 +262,7 @@ public sealed record PointAndPrintPolicy(
 
     private static PolicySetting PackageOnlySetting(int? v) => new(
         Names.PackagePointAndPrintOnly,
-        Keys.Display(Keys.Printers),
+        Keys.Display(Keys.PackagePointAndPrint),
         v,
         DefaultWhenAbsent: 0,
         Effect: v is null or 0 ? PolicyEffect.Inert : PolicyEffect.Blocking,
@@ -271,7 +273,7 @@ public sealed record PointAndPrintPolicy(
 
     private static PolicySetting PackageServerListSetting(int? v) => new(
         Names.PackagePointAndPrintServerList,
-        Keys.Display(Keys.Printers),
+        Keys.Display(Keys.PackagePointAndPrint),
         v,
         DefaultWhenAbsent: 0,
         Effect: v is null or 0 ? PolicyEffect.Inert : PolicyEffect.Blocking,

@@ -242,8 +242,9 @@ namespace AppDashboard.Services.Printers
 
         /// <summary>
         /// True when the file name ends in a lowercase letter, the mark of a suffixed copy of another file.
+        /// A bare "Label" or "Report" is the port's own file, not a copy.
         /// </summary>
-        public bool IsSuffixCopy => Regex.IsMatch(Path.GetFileNameWithoutExtension(SourceFile), @"[a-z]$");
+        public bool IsSuffixCopy => Regex.IsMatch(Path.GetFileNameWithoutExtension(SourceFile), @"^(?!(?i:Label|Report)$).*[a-z]$");
 
         public void Deconstruct(out string SourceFile, out string PortLabel, out string Model, out string Unc, out string Ip, out PrinterConnectionKind Kind)
         {

@@ -476,7 +476,7 @@ public static class PrinterFixPlanner
                 {
                     hasDriver
                         ? $"The \"{driver}\" driver is already installed on this PC."
-                        : $"Install the \"{driver}\" driver (from the manufacturer or your usual source).",
+                        : $"Install {(driver.Length > 0 ? $"the \"{driver}\" driver" : "the label printer's driver")} (from the manufacturer or your usual source).",
                     "Open Settings, then Printers & scanners, and choose \"Add device\".",
                     $"Add a printer using a Standard TCP/IP Port pointed at {prs.Ip}.",
                     "Select the matching driver and finish the wizard.",

@@ -116,7 +116,10 @@ public sealed class ProfileCatalog
     /// <summary>Persist a captured profile and refresh the in-memory catalog.</summary>
     public void AddLocal(AppProfile profile)
     {
-        var local = ReadList(LocalPath);
+        // A local file that exists but cannot be read is left alone rather than overwritten.
+        List<AppProfile> local;
+        try { local = File.Exists(LocalPath) ? Parse(File.ReadAllText(LocalPath)).Profiles : new List<AppProfile>(); }
+        catch { return; }
         // A same-name entry is replaced case-insensitively. Unnamed profiles are never replaced,
         // so each one captured adds another.
         local.RemoveAll(x => !string.IsNullOrWhiteSpace(x.Name)

@@ -27,6 +27,10 @@ public static class RoutineScheduler
     private static readonly string Dir = Path.Combine(AppPaths.Roaming, "routines");
     private static readonly string StatePath = Path.Combine(Dir, "state.json");
     private static readonly string SyncBatchPath = Path.Combine(Dir, "_sync.cmd");
+    // Admin routines run from a copy under Program Files, where only administrators can write, so
+    // no unelevated process can change what an elevated task runs.
+    private static readonly string AdminDir = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), AppPaths.DataFolder, "routines");
     private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = true };
 
     private static readonly (string Key, string DayElement)[] DayMap =
@@ -37,6 +41,7 @@ public static class RoutineScheduler
 
     private static string TaskName(string id) => TaskPrefix + id;
     private static string ScriptPath(string id) => Path.Combine(Dir, id + ".cmd");
+    private static string AdminScriptPath(string id) => Path.Combine(AdminDir, id + ".cmd");
     private static string XmlPath(string id) => Path.Combine(Dir, id + ".xml");
 
     /// <summary>Reconciles the installed tasks with the desired (enabled, non-empty) routines.</summary>
@@ -62,9 +67,9 @@ public static class RoutineScheduler
 
             // Tasks installed last time whose routine is now disabled, emptied or gone.
             var removed = state.Tasks.Where(t => desired.All(d => d.Id != t.Id)).ToList();
-            // Admin tasks are registered with HighestAvailable, so removing one also runs the
-            // batch elevated.
-            bool elevate = desired.Any(r => r.NeedsAdmin) || removed.Any(t => t.NeedsAdmin);
+            // Admin tasks are registered with HighestAvailable, so removing or re-creating one
+            // that was installed as an admin task also runs the batch elevated.
+            bool elevate = desired.Any(r => r.NeedsAdmin) || state.Tasks.Any(t => t.NeedsAdmin);
 
             foreach (var r in desired)
             {
@@ -75,16 +80,30 @@ public static class RoutineScheduler
                 File.WriteAllText(XmlPath(r.Id), BuildTaskXml(r, user), Encoding.Unicode);
             }
 
-            // Deletes run before creates. Only a failing create aborts the batch with exit code 1.
+            // Deletes run before creates. Only a failing copy or create aborts the batch with exit
+            // code 1.
             // A delete of a task that is already gone does not stop it.
             var cmds = new List<string>();
             foreach (var t in removed)
+            {
                 cmds.Add($"schtasks /Delete /TN \"{TaskName(t.Id)}\" /F");
+                if (t.NeedsAdmin) cmds.Add($"del /q \"{AdminScriptPath(t.Id)}\" 2>nul");
+            }
             foreach (var r in desired)
+            {
+                // The elevated batch copies an admin routine's script to where its task runs it.
+                if (r.NeedsAdmin)
+                {
+                    cmds.Add($"if not exist \"{AdminDir}\" mkdir \"{AdminDir}\"");
+                    cmds.Add($"copy /y \"{ScriptPath(r.Id)}\" \"{AdminScriptPath(r.Id)}\" >nul || exit /b 1");
+                }
                 cmds.Add($"schtasks /Create /TN \"{TaskName(r.Id)}\" /XML \"{XmlPath(r.Id)}\" /F || exit /b 1");
+            }
 
             // The trailing exit /b 0 keeps the result independent of the deletes' own exit codes.
-            var batch = "@echo off\r\n" + string.Join("\r\n", cmds) + "\r\nexit /b 0\r\n";
+            // cmd reads a batch file in the console code page, and chcp 65001 makes that UTF-8,
+            // the encoding File.WriteAllText uses, so paths with non-ASCII letters survive.
+            var batch = "@echo off\r\nchcp 65001 >nul\r\n" + string.Join("\r\n", cmds) + "\r\nexit /b 0\r\n";
             File.WriteAllText(SyncBatchPath, batch);
 
             // State is not saved on failure, so the old signature stays and the next Sync tries
@@ -206,8 +225,9 @@ public static class RoutineScheduler
         // elevation only when the routine needs it.
         var runLevel = r.NeedsAdmin ? "HighestAvailable" : "LeastPrivilege";
 
-        // The task runs cmd.exe /c "<script>". Quote the script path as cmd expects; XML-escape everything.
-        var args = SecurityElement.Escape($"/c \"{ScriptPath(r.Id)}\"");
+        // The task runs cmd.exe /c "<script>", an admin routine's from its copy under Program
+        // Files. Quote the script path as cmd expects; XML-escape everything.
+        var args = SecurityElement.Escape($"/c \"{(r.NeedsAdmin ? AdminScriptPath(r.Id) : ScriptPath(r.Id))}\"");
         // Escaping keeps characters like & or < in the account name from breaking the XML.
         var author = SecurityElement.Escape(user);
         var description = SecurityElement.Escape("Clinic Concierge routine: " + OneLine(r.Name));
