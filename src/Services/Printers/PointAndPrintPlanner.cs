@@ -144,7 +144,7 @@ public static class PointAndPrintPlanner
             new[]
             {
                 $"Pass this to your IT contact. It usually means the registry permissions on this PC have been changed, which is worth knowing about on its own.",
-                $"To read the values by hand from an elevated command prompt: reg query \"{PointAndPrintPolicy.Keys.Display("SOFTWARE\\Policies\\Microsoft\\Windows NT\\Printers\\PointAndPrint")}\"",
+                $"To read the values by hand from an elevated command prompt: reg query \"{PointAndPrintPolicy.Keys.Display(PointAndPrintPolicy.Keys.PointAndPrint)}\"",
                 $"Concierge's own log has the reason Windows gave, tagged PointAndPrint. Right-click the Concierge icon by the clock and choose View logs.",
             });
 }

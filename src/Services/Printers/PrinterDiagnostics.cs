@@ -364,8 +364,8 @@ namespace AppDashboard.Services.Printers
             // "\\host\share" becomes "host\share" and then "host". The pattern requires at least
             // one host character, so the index found is never zero.
             var trimmed = unc.TrimStart('\\');
-            var host = trimmed.IndexOf('\\');
-            return host > 0 ? trimmed.Substring(0, host) : trimmed;
+            var sep = trimmed.IndexOf('\\');
+            return sep > 0 ? trimmed.Substring(0, sep) : trimmed;
         }
 
         private static string PortLabel(string sourceFile)

@@ -12,18 +12,18 @@ public sealed class PrinterFixHandler : IFixHandler
 
     public FixResult Run(FixDescriptor descriptor)
     {
-        var d = descriptor.Printer;
-        if (d == null) return FixResult.Fail("The fix instructions are missing their parameters.");
+        var args = descriptor.Printer;
+        if (args == null) return FixResult.Fail("The fix instructions are missing their parameters.");
 
         var dryRun = descriptor.DryRun;
         return descriptor.Kind switch
         {
-            FixKind.PrinterResumeOffline => PrinterOps.ResumeOffline(d, dryRun),
+            FixKind.PrinterResumeOffline => PrinterOps.ResumeOffline(args, dryRun),
             FixKind.PrinterClearQueueRestartSpooler => PrinterOps.ClearQueueRestartSpooler(dryRun),
-            FixKind.PrinterCorrectTcpPortAddress => PrinterOps.CorrectTcpPortAddress(d, dryRun),
-            FixKind.PrinterAddTcpIp => PrinterOps.AddTcpIpPrinter(d, dryRun),
-            FixKind.PrinterAddUnc => PrinterOps.AddUncPrinter(d, dryRun),
-            FixKind.PrinterRefreshSharedConnection => PrinterOps.RefreshSharedConnection(d, dryRun),
+            FixKind.PrinterCorrectTcpPortAddress => PrinterOps.CorrectTcpPortAddress(args, dryRun),
+            FixKind.PrinterAddTcpIp => PrinterOps.AddTcpIpPrinter(args, dryRun),
+            FixKind.PrinterAddUnc => PrinterOps.AddUncPrinter(args, dryRun),
+            FixKind.PrinterRefreshSharedConnection => PrinterOps.RefreshSharedConnection(args, dryRun),
             FixKind.PrinterStartSpooler => PrinterOps.StartSpooler(dryRun),
             _ => FixResult.Fail("This problem has no automatic fix."),
         };

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using AppDashboard.Services.Printers;
 using AppDashboard.Services.Troubleshooting;
 
 namespace AppDashboard.Services.Printers;
@@ -31,8 +30,6 @@ public static class PrinterFixPlanner
         if (finding.IsPrintSystem)
             return PlanPrintSystem(finding);
 
-        // An expected printer is matched through PrinterDoctor; without one, the finding's key is
-        // matched against the Windows printer names.
         var prs = finding.Prs;
         // With an expected printer, matching is left to PrinterDoctor. Otherwise the first Windows
         // printer whose name equals the key, ignoring case, is used. Either way the match may be
@@ -463,8 +460,7 @@ public static class PrinterFixPlanner
             //     its driver is already installed. ---
             case PrinterConnectionKind.TcpIp when !string.IsNullOrWhiteSpace(prs.Ip):
             {
-                var raw = prs.Model?.Trim() ?? "";
-                var driver = raw;
+                var driver = prs.Model?.Trim() ?? "";
                 var displayName = driver.Length > 0 ? driver : $"Label printer {prs.Ip}";
 
                 // The driver must already be installed under exactly this name, ignoring case. An
@@ -486,7 +482,6 @@ public static class PrinterFixPlanner
                 // present.
                 if (!hasDriver)
                 {
-                    // Without the driver installed, only guidance is offered.
                     return GuidedOnly(f, f.Headline, steps);
                 }
 

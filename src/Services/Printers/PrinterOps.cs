@@ -33,11 +33,11 @@ namespace AppDashboard.Services.Printers
         private const int SpoolerWaitMs   = 60_000;
         private const int ShareProbeMs    = 1_500;
 
-        // ------------------------------------------------------------------ #1
+        // ------------------------------------------------------------------ ResumeOffline
 
-        internal static FixResult ResumeOffline(PrinterFixArgs d, bool dryRun)
+        internal static FixResult ResumeOffline(PrinterFixArgs args, bool dryRun)
         {
-            string name = (d.PrinterName ?? "").Trim();
+            string name = (args.PrinterName ?? "").Trim();
             if (name.Length == 0)
                 return FixResult.Fail("No printer was specified.");
 
@@ -100,7 +100,7 @@ namespace AppDashboard.Services.Printers
                 before: "offline", after: "online");
         }
 
-        // ------------------------------------------------------------------ #2
+        // ------------------------------------------------------------------ ClearQueueRestartSpooler
 
         /// <summary>
         /// The commands equivalent to the print-queue repair, as the exact text a technician would type,
@@ -127,7 +127,7 @@ namespace AppDashboard.Services.Printers
             //    half-written files behind.
             try
             {
-                using var svc = new ServiceController("Spooler");
+                using var svc = new ServiceController(PrintSystem.ServiceName);
                 // A spooler that is already stopped is left as it is. The start step later brings
                 // it up in either case.
                 if (svc.Status != ServiceControllerStatus.Stopped)
@@ -171,7 +171,7 @@ namespace AppDashboard.Services.Printers
             // 3. Always bring the spooler back up, whatever happened above.
             try
             {
-                using var svc = new ServiceController("Spooler");
+                using var svc = new ServiceController(PrintSystem.ServiceName);
                 if (svc.Status != ServiceControllerStatus.Running)
                 {
                     svc.Start();
@@ -196,7 +196,7 @@ namespace AppDashboard.Services.Printers
             return FixResult.Ok(note);
         }
 
-        // ------------------------------------------------------------------ #3
+        // ------------------------------------------------------------------ CorrectTcpPortAddress
 
         /// <summary>
         /// Points an existing printer at a new IP address, keeping its driver, name and shares.
@@ -204,11 +204,11 @@ namespace AppDashboard.Services.Printers
         /// Only this printer is moved: every other printer that shares the old port is left alone,
         /// and the old port is removed only once nothing uses it any more.
         /// </summary>
-        internal static FixResult CorrectTcpPortAddress(PrinterFixArgs d, bool dryRun)
+        internal static FixResult CorrectTcpPortAddress(PrinterFixArgs args, bool dryRun)
         {
-            string printerName = (d.PrinterName ?? "").Trim();
-            string oldPort     = (d.PortName ?? "").Trim();
-            string ip          = (d.HostAddress ?? "").Trim();
+            string printerName = (args.PrinterName ?? "").Trim();
+            string oldPort     = (args.PortName ?? "").Trim();
+            string ip          = (args.HostAddress ?? "").Trim();
 
             if (printerName.Length == 0) return FixResult.Fail("No printer was specified.");
             if (!IsValidIp(ip))          return FixResult.Fail(BadIpMessage(ip));
@@ -225,7 +225,7 @@ namespace AppDashboard.Services.Printers
 
             // A blank or unreadable port falls back to the address the caller last saw. When both
             // are null, the "already points there" shortcut is skipped and the move goes ahead.
-            string? currentElsewhere = GetPortHostAddress(oldPort) ?? d.PreviousHostAddress;
+            string? currentElsewhere = GetPortHostAddress(oldPort) ?? args.PreviousHostAddress;
             // Compared as addresses, so an equal address with a different text form still counts
             // as no change.
             if (currentElsewhere != null && SameIp(currentElsewhere, ip))
@@ -238,7 +238,7 @@ namespace AppDashboard.Services.Printers
             // The port number falls back in order: the old port's own number, then the scanned
             // port, then 9100. A port whose number reads as 0 or cannot be parsed counts as
             // unknown.
-            int number = oldConfig.Number ?? (d.RawPort > 0 ? d.RawPort : 9100);
+            int number = oldConfig.Number ?? (args.RawPort > 0 ? args.RawPort : 9100);
 
             // An existing port already aimed at this address is reused rather than a duplicate
             // being created. In that case the old port's SNMP settings are not applied.
@@ -246,7 +246,7 @@ namespace AppDashboard.Services.Printers
             string newPortName   = existingPort ?? PickPortName(ip);
             // Printers other than this one that list the old port are counted only for the preview
             // message. The old port itself is never changed for them.
-            int disrupts         = PrinterInventory.Snapshot().Count(p =>
+            int othersOnOldPort   = PrinterInventory.Snapshot().Count(p =>
                 !string.Equals(p.Name, printerName, StringComparison.OrdinalIgnoreCase)
                 && PortListContains(p.PortName, oldPort));
 
@@ -254,7 +254,7 @@ namespace AppDashboard.Services.Printers
                 return FixResult.Ok(
                     $"Would point {printerName} at {ip} using port \"{newPortName}\"" +
                     $"{(existingPort == null ? " (created)" : " (already exists)")}" +
-                    $"{(disrupts > 0 ? $", leaving {disrupts} other printer(s) on \"{oldPort}\" untouched." : ".")}",
+                    $"{(othersOnOldPort > 0 ? $", leaving {othersOnOldPort} other printer(s) on \"{oldPort}\" untouched." : ".")}",
                     before: currentElsewhere, after: ip);
 
             if (existingPort == null)
@@ -265,16 +265,16 @@ namespace AppDashboard.Services.Printers
                     ? $" -SNMP {(oldConfig.SnmpIndex ?? 1)}" +
                       (oldConfig.SnmpCommunity != null ? $" -SNMPCommunity {Ps(oldConfig.SnmpCommunity)}" : "")
                     : "";
-                var (pOk, _, pErr) = RunPowerShell(
+                var (pExit, _, pErr) = RunPowerShell(
                     $"Add-PrinterPort -Name {PsName(newPortName)} -PrinterHostAddress {Ps(ip)} -PortNumber {number}{snmp}",
                     PsTimeoutMs);
-                if (pOk != 0)
+                if (pExit != 0)
                     return FixResult.Fail($"Could not create a port for the new address: {Short(pErr)}");
             }
 
-            var (sOk, _, sErr) = RunPowerShell(
+            var (sExit, _, sErr) = RunPowerShell(
                 $"Set-Printer -Name {PsName(printerName)} -PortName {Ps(newPortName)}", PsTimeoutMs);
-            if (sOk != 0)
+            if (sExit != 0)
                 return FixResult.Fail($"Windows would not move the printer to the new address: {Short(sErr)}");
 
             // Verify against what Windows now reports rather than trusting the exit code.
@@ -292,8 +292,8 @@ namespace AppDashboard.Services.Printers
             {
                 // A failed removal is only logged. The printer has already moved, so the repair
                 // still counts as a success.
-                var (rOk, _, rErr) = RunPowerShell($"Remove-PrinterPort -Name {PsName(oldPort)}", 20_000);
-                Logger.Info(rOk == 0
+                var (rExit, _, rErr) = RunPowerShell($"Remove-PrinterPort -Name {PsName(oldPort)}", 20_000);
+                Logger.Info(rExit == 0
                     ? $"Removed the now-unused printer port '{oldPort}'"
                     : $"Left printer port '{oldPort}' in place: {Short(rErr)}", "PrinterFix");
             }
@@ -303,19 +303,19 @@ namespace AppDashboard.Services.Printers
             // result, because Windows accepted the change.
             bool reachable = CanReach(ip, number, ShareProbeMs)
                           || CanReach(ip, number, 2_500) || CanReach(ip, number, 3_000);
-            string before = currentElsewhere != null ? $" (was {currentElsewhere})" : "";
+            string wasNote = currentElsewhere != null ? $" (was {currentElsewhere})" : "";
             string portNote = number != 9100 ? $" on port {number}" : "";
             if (!reachable)
                 return FixResult.Ok(
-                    $"Pointed {printerName} at {ip}{before}{portNote}. Windows accepted the change, but the printer " +
+                    $"Pointed {printerName} at {ip}{wasNote}{portNote}. Windows accepted the change, but the printer " +
                     $"had not answered yet when we checked. If it still does not print, confirm the address on its screen.",
                     before: currentElsewhere, after: ip);
 
-            return FixResult.Ok($"Pointed {printerName} at {ip}{before}{portNote}, and it is responding.",
+            return FixResult.Ok($"Pointed {printerName} at {ip}{wasNote}{portNote}, and it is responding.",
                 before: currentElsewhere, after: ip);
         }
 
-        // ------------------------------------------------------------------ #4
+        // ------------------------------------------------------------------ AddTcpIpPrinter
 
         /// <summary>
         /// Adds a freshly-found printer at a specific scanned IP.
@@ -323,11 +323,11 @@ namespace AppDashboard.Services.Printers
         /// The port is created explicitly rather than left to Windows. The port number is taken from
         /// what the scan measured, so a printer listening on 9101 is not silently added against 9100.
         /// </summary>
-        internal static FixResult AddTcpIpPrinter(PrinterFixArgs d, bool dryRun)
+        internal static FixResult AddTcpIpPrinter(PrinterFixArgs args, bool dryRun)
         {
-            string name = (d.PrinterName ?? "").Trim();
-            string driver = (d.DriverName ?? "").Trim();
-            string ip = (d.HostAddress ?? "").Trim();
+            string name = (args.PrinterName ?? "").Trim();
+            string driver = (args.DriverName ?? "").Trim();
+            string ip = (args.HostAddress ?? "").Trim();
 
             if (name.Length == 0)   return FixResult.Fail("No printer name was specified.");
             if (!IsValidIp(ip))     return FixResult.Fail(BadIpMessage(ip));
@@ -356,13 +356,13 @@ namespace AppDashboard.Services.Printers
                 return FixResult.Ok($"A printer for {ip} is already installed on this PC as " +
                     $"\"{alreadyThere.Name}\". Nothing was added.");
 
-            string? absent = MissingCmdlets(
+            string? missing = MissingCmdlets(
                 "Get-PrinterPort:Name",
                 "Add-PrinterPort:Name", "Add-PrinterPort:PrinterHostAddress", "Add-PrinterPort:PortNumber",
                 "Add-Printer:Name", "Add-Printer:DriverName", "Add-Printer:PortName");
-            if (absent != null) return FixResult.Fail(absent);
+            if (missing != null) return FixResult.Fail(missing);
 
-            int number = d.RawPort > 0 ? d.RawPort : 9100;
+            int number = args.RawPort > 0 ? args.RawPort : 9100;
             string portName = FindPortByAddress(ip) ?? "IP_" + ip;
 
             if (dryRun)
@@ -374,10 +374,10 @@ namespace AppDashboard.Services.Printers
             string? existingHost = GetPortHostAddress(portName);
             if (existingHost == null)
             {
-                var (aOk, _, aErr) = RunPowerShell(
+                var (aExit, _, aErr) = RunPowerShell(
                     $"Add-PrinterPort -Name {PsName(portName)} -PrinterHostAddress {Ps(ip)} -PortNumber {number}",
                     PsTimeoutMs);
-                if (aOk != 0)
+                if (aExit != 0)
                     return FixResult.Fail($"Could not create the printer port: {Short(aErr)}");
             }
             else if (!SameIp(existingHost, ip))
@@ -389,9 +389,9 @@ namespace AppDashboard.Services.Printers
                     $"Resolve that port in Windows first, then try again.");
             }
 
-            var (pOk, _, pErr) = RunPowerShell(
+            var (pExit, _, pErr) = RunPowerShell(
                 $"Add-Printer -Name {PsName(name)} -DriverName {Ps(driver)} -PortName {Ps(portName)}", PsTimeoutMs);
-            if (pOk != 0)
+            if (pExit != 0)
                 return FixResult.Fail($"Could not add the printer: {Short(pErr)}");
 
             if (FindPrinter(name) == null)
@@ -401,11 +401,11 @@ namespace AppDashboard.Services.Printers
                 before: "not installed", after: "installed");
         }
 
-        // ------------------------------------------------------------------ #5
+        // ------------------------------------------------------------------ AddUncPrinter
 
-        internal static FixResult AddUncPrinter(PrinterFixArgs d, bool dryRun)
+        internal static FixResult AddUncPrinter(PrinterFixArgs args, bool dryRun)
         {
-            string unc = (d.Unc ?? "").Trim();
+            string unc = (args.Unc ?? "").Trim();
             if (!IsValidUnc(unc)) return FixResult.Fail($"'{unc}' is not a valid \\\\host\\share name.");
 
             if (FindByName(unc) != null)
@@ -417,8 +417,8 @@ namespace AppDashboard.Services.Printers
             if (dryRun)
                 return FixResult.Ok($"Would reconnect the shared printer {unc}.");
 
-            var (ok, _, err) = RunPowerShell($"Add-Printer -ConnectionName {PsName(unc)}", PsTimeoutMs);
-            if (ok != 0)
+            var (exit, _, err) = RunPowerShell($"Add-Printer -ConnectionName {PsName(unc)}", PsTimeoutMs);
+            if (exit != 0)
                 return FixResult.Fail($"Could not reconnect the shared printer: {Short(err)}");
 
             if (FindByName(unc) == null)
@@ -427,7 +427,7 @@ namespace AppDashboard.Services.Printers
             return FixResult.Ok($"Reconnected {unc}.", before: "not connected", after: "connected");
         }
 
-        // ------------------------------------------------------------------ #6
+        // ------------------------------------------------------------------ RefreshSharedConnection
 
         /// <summary>
         /// The host part of a \\host\share name, so the reachability probe is given a host rather
@@ -454,9 +454,9 @@ namespace AppDashboard.Services.Printers
         /// turned off and back on: Windows can keep a connection that still points at the previous
         /// session, so prints go nowhere even though the printer is fine.
         /// </summary>
-        internal static FixResult RefreshSharedConnection(PrinterFixArgs d, bool dryRun)
+        internal static FixResult RefreshSharedConnection(PrinterFixArgs args, bool dryRun)
         {
-            string unc = (d.Unc ?? "").Trim();
+            string unc = (args.Unc ?? "").Trim();
             if (!IsValidUnc(unc)) return FixResult.Fail($"'{unc}' is not a valid \\\\host\\share name.");
 
             if (FindByName(unc) == null)
@@ -482,14 +482,14 @@ namespace AppDashboard.Services.Printers
             if (dryRun)
                 return FixResult.Ok($"Would disconnect {unc} and connect to it again. The printer's driver is not changed.");
 
-            var (offOk, _, offErr) = RunPowerShell($"Remove-Printer -Name {PsName(unc)}", PsTimeoutMs);
-            if (offOk != 0)
+            var (offExit, _, offErr) = RunPowerShell($"Remove-Printer -Name {PsName(unc)}", PsTimeoutMs);
+            if (offExit != 0)
                 return FixResult.Fail($"Could not disconnect the shared printer: {Short(offErr)}");
 
             // After a successful remove, every failure path leaves the printer absent. This is why
             // the checks above happen before the remove.
-            var (onOk, _, onErr) = RunPowerShell($"Add-Printer -ConnectionName {PsName(unc)}", PsTimeoutMs);
-            if (onOk != 0)
+            var (onExit, _, onErr) = RunPowerShell($"Add-Printer -ConnectionName {PsName(unc)}", PsTimeoutMs);
+            if (onExit != 0)
                 return FixResult.Fail(
                     $"{unc} was disconnected but could not be reconnected, so it is not on this PC at the " +
                     $"moment. Add it again from \\\\{UncHostOf(unc)} in Printers and scanners, or ask your " +
@@ -503,7 +503,7 @@ namespace AppDashboard.Services.Printers
             return FixResult.Ok($"Reconnected {unc}.", before: "connection rebuilt", after: "connected");
         }
 
-        // ------------------------------------------------------------------ #7
+        // ------------------------------------------------------------------ StartSpooler
 
         internal static FixResult StartSpooler(bool dryRun)
         {
@@ -528,7 +528,7 @@ namespace AppDashboard.Services.Printers
 
             try
             {
-                using var svc = new ServiceController("Spooler");
+                using var svc = new ServiceController(PrintSystem.ServiceName);
                 // Start is called without checking the status first. If another process started
                 // the spooler since the read above, Start may throw and this reports a failure.
                 svc.Start();
@@ -589,10 +589,10 @@ namespace AppDashboard.Services.Printers
         {
             if (string.IsNullOrWhiteSpace(portName)) return default;
 
-            var (ok, stdout, _) = RunPowerShell(
+            var (exit, stdout, _) = RunPowerShell(
                 $"$p = Get-PrinterPort -Name {PsName(portName)} -ErrorAction SilentlyContinue; " +
                 "if ($p) { \"$($p.PortNumber)|$($p.SNMPEnabled)|$($p.SNMPIndex)|$($p.SNMPCommunity)\" }", 20_000);
-            if (ok != 0) return default;
+            if (exit != 0) return default;
 
             // The output is expected as number|enabled|index|community. Fewer than four fields
             // means the port was not found, so everything stays unknown.
@@ -611,13 +611,13 @@ namespace AppDashboard.Services.Printers
         /// <summary>
         /// Whether a printer's port list (comma-separated when it has several) contains this port.
         /// </summary>
-        internal static bool PortListContains(string? portName, string? port)
+        internal static bool PortListContains(string? portList, string? portName)
         {
-            if (string.IsNullOrWhiteSpace(portName) || string.IsNullOrWhiteSpace(port)) return false;
+            if (string.IsNullOrWhiteSpace(portList) || string.IsNullOrWhiteSpace(portName)) return false;
             // Multi-port printers report their ports as "A, B". Each part is trimmed and compared
             // ignoring case.
-            foreach (string part in portName.Split(','))
-                if (string.Equals(part.Trim(), port.Trim(), StringComparison.OrdinalIgnoreCase))
+            foreach (string part in portList.Split(','))
+                if (string.Equals(part.Trim(), portName.Trim(), StringComparison.OrdinalIgnoreCase))
                     return true;
             return false;
         }
@@ -640,12 +640,12 @@ namespace AppDashboard.Services.Printers
 
         private static string? FindPortByAddress(string ip)
         {
-            var (ok, stdout, _) = RunPowerShell(
+            var (exit, stdout, _) = RunPowerShell(
                 $"Get-PrinterPort -ErrorAction SilentlyContinue | Where-Object {{ $_.PrinterHostAddress -eq {Ps(ip)} }} " +
                 "| Select-Object -First 1 -ExpandProperty Name", 20_000);
             // A failed query and "no port at this address" both give null, which makes the callers
             // create a new port.
-            if (ok != 0) return null;
+            if (exit != 0) return null;
             string name = stdout.Trim();
             return name.Length == 0 ? null : name;
         }
@@ -681,10 +681,10 @@ namespace AppDashboard.Services.Printers
 
         private static string? GetPortHostAddress(string portName)
         {
-            var (ok, stdout, _) = RunPowerShell(
+            var (exit, stdout, _) = RunPowerShell(
                 $"(Get-PrinterPort -Name {PsName(portName)} -ErrorAction SilentlyContinue).PrinterHostAddress", 20_000);
             // A failed query reads as "no such port", so callers treat the port as absent.
-            if (ok != 0) return null;
+            if (exit != 0) return null;
             string a = stdout.Trim();
             return a.Length == 0 ? null : a;
         }
