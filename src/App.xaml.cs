@@ -54,7 +54,7 @@ public partial class App : Application
             return;
         }
 
-        int fixIndex = Array.FindIndex(e.Args, a => string.Equals(a, "--apply-fix", StringComparison.OrdinalIgnoreCase));
+        int fixIndex = Array.FindIndex(e.Args, a => string.Equals(a, FixRunner.Arg, StringComparison.OrdinalIgnoreCase));
         if (fixIndex >= 0)
         {
             // The descriptor and result file are the two arguments after --apply-fix. A missing
@@ -69,7 +69,7 @@ public partial class App : Application
 
         // The Local\ prefix limits this to one instance per logon session. A second instance exits
         // at once and changes nothing.
-        _instanceMutex = new Mutex(true, "Local\\ClinicConcierge.SingleInstance", out bool createdNew);
+        _instanceMutex = new Mutex(true, AppPaths.SingleInstanceMutexName, out bool createdNew);
         if (!createdNew)
         {
             _instanceMutex.Dispose();

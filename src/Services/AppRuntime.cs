@@ -4,7 +4,7 @@ using AppDashboard.Models;
 namespace AppDashboard.Services
 {
     /// <summary>
-    /// Live state for one managed card. The UI's <c>AppCardViewModel</c> binds onto this via
+    /// Live state for one managed card. The UI's <c>ManagedAppViewModel</c> binds onto this via
     /// <see cref="Changed"/>.
     /// </summary>
     public sealed class AppRuntime
@@ -42,8 +42,8 @@ namespace AppDashboard.Services
         public DateTime? StartingSince { get; set; }
 
         /// <summary>
-        /// Why an in-flight <c>StopAsync</c> came up short: the software, the businesses
-        /// that depend on it, and the exact thing the person has to do about it.
+        /// Why the last stop came up short, as <see cref="StopOutcome.Describe"/> puts it. It stands
+        /// while the survivors keep running.
         /// </summary>
         public string? StopFailure { get; set; }
 

@@ -5,7 +5,7 @@ using AppDashboard.Models;
 
 namespace AppDashboard.Services;
 
-/// <summary>JSON config store at %APPDATA%\app-dashboard\config.json.</summary>
+/// <summary>JSON config store at %APPDATA%\ClinicConcierge\config.json.</summary>
 public sealed class JsonConfigStore : IConfigStore
 {
     private static readonly JsonSerializerOptions Options = new()

@@ -29,8 +29,8 @@ public sealed class ServiceMonitor
 
         var installed = listed?.Select(s => (s.Name, s.DisplayName)).ToList();
         // A wrongly named database engine is recovered when exactly one engine is installed.
-        if (installed is not null && DatabaseEngineNames.PickSubstitute(configured, installed) is { } stand)
-            return new(configured, stand.Name, stand.Display, true);
+        if (installed is not null && DatabaseEngineNames.PickSubstitute(configured, installed) is { } standIn)
+            return new(configured, standIn.Name, standIn.Display, true);
 
         return new(configured, null, null, false)
         {

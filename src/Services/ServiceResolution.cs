@@ -1,8 +1,8 @@
 namespace AppDashboard.Services;
 
 /// <summary>
-/// The chain of evidence behind a card's LIVE status. Replaces the bare string the card used to
-/// carry, so the UI can say why it believes what it does instead of hiding the reasoning.
+/// The chain of evidence behind a card's LIVE status, so the UI can say why it believes what it
+/// does instead of hiding the reasoning.
 /// </summary>
 public sealed record ServiceResolution(
     string? Configured,       // what the user named in ServiceName

@@ -220,7 +220,7 @@ public sealed class Supervisor : IDisposable
         var pids = _processes.Find(rt.Model);
         if (pids.Count > 0)
         {
-            Seen(rt, pids, now, adopt: firstLook);
+            MarkRunning(rt, pids, now, adopt: firstLook);
             return;
         }
 
@@ -256,7 +256,7 @@ public sealed class Supervisor : IDisposable
     }
 
     /// <summary>The app's process is up: it is Running, adopted if it was up when first seen.</summary>
-    private void Seen(AppRuntime rt, IReadOnlyList<int> pids, DateTime now, bool adopt)
+    private void MarkRunning(AppRuntime rt, IReadOnlyList<int> pids, DateTime now, bool adopt)
     {
         if (rt.Status == AppStatus.Running)
         {

@@ -15,13 +15,13 @@ public static class DatabaseEngineNames
         => value != null && value.Contains(fragment, System.StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Fragments a database engine's service name or display name carries.</summary>
-    private static readonly string[] Shapes = { "psql", "pervasive", "actian", "btrieve" };
+    private static readonly string[] EngineFragments = { "psql", "pervasive", "actian", "btrieve" };
 
     /// <summary>
     /// Does <paramref name="serviceName"/> or its display name read as an engine service?
     /// </summary>
     public static bool LooksLikeEngine(string serviceName, string displayName)
-        => Shapes.Any(shape => ContainsFragment(serviceName, shape) || ContainsFragment(displayName, shape));
+        => EngineFragments.Any(fragment => ContainsFragment(serviceName, fragment) || ContainsFragment(displayName, fragment));
 
     /// <summary>
     /// The one engine service to suggest instead of <paramref name="configured"/>,
@@ -40,13 +40,13 @@ public static class DatabaseEngineNames
         if (!LooksLikeEngine(configured, configured)) return null;
         // A service counts only when it carries an engine fragment and also says "engine"; running
         // state is not checked here.
-        var runningEngines = installed
+        var engineServices = installed
             .Where(s => LooksLikeEngine(s.ServiceName, s.DisplayName))
             .Where(MentionsEngine)
             .ToList();
         // Zero or several matches both yield null, so two engine services never produce a
         // suggestion.
-        return runningEngines.Count == 1 ? runningEngines[0] : null;
+        return engineServices.Count == 1 ? engineServices[0] : null;
     }
 
     /// <summary>

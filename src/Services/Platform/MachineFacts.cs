@@ -259,10 +259,9 @@ public sealed record MachineFacts(
 
         try
         {
-            var all = tasks.Values.ToArray();
             // WaitAll returns after 2500 ms even if some probes are still running. Those probes
             // keep running in the background, and their drives are reported as not ready.
-            Task.WaitAll(all, deadlineMs);
+            Task.WaitAll(tasks.Values.ToArray(), deadlineMs);
         }
         catch
         {

@@ -59,9 +59,9 @@ public sealed class ProfileCatalog
     /// </summary>
     private volatile AppProfileCatalog _catalog;
 
-    private static readonly System.Text.Json.JsonSerializerOptions Read = new() { PropertyNameCaseInsensitive = true };
+    private static readonly System.Text.Json.JsonSerializerOptions ReadOptions = new() { PropertyNameCaseInsensitive = true };
     private static readonly System.Text.Json.JsonSerializerOptions Pretty = new() { WriteIndented = true, PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase, DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
-    private static string Dir => Path.Combine(AppPaths.Roaming);
+    private static string Dir => AppPaths.Roaming;
 
     /// <summary>Per-machine cache of the last good hosted catalog (authoritative where the feed is set).</summary>
     private static string HostedCachePath => Path.Combine(Dir, "profiles.json");
@@ -148,7 +148,7 @@ public sealed class ProfileCatalog
             // Only absolute https URLs are fetched. Anything else leaves the catalog as it is.
             if (!Uri.TryCreate(_feedUrl, UriKind.Absolute, out var u) || u.Scheme != Uri.UriSchemeHttps) return;
             var json = await Http.GetStringAsync(_feedUrl, ct).ConfigureAwait(false);
-            var fetched = System.Text.Json.JsonSerializer.Deserialize<AppProfileCatalog>(json, Read);
+            var fetched = System.Text.Json.JsonSerializer.Deserialize<AppProfileCatalog>(json, ReadOptions);
             if (fetched is null) return;
             // The raw text is cached only after it deserialized to a non-null catalog. Invalid
             // JSON throws first and leaves the old cache in place.
@@ -200,7 +200,7 @@ public sealed class ProfileCatalog
     /// JSON "null" yields an empty catalog rather than null.
     /// </summary>
     private static AppProfileCatalog Parse(string json) =>
-        System.Text.Json.JsonSerializer.Deserialize<AppProfileCatalog>(json, Read) ?? new AppProfileCatalog();
+        System.Text.Json.JsonSerializer.Deserialize<AppProfileCatalog>(json, ReadOptions) ?? new AppProfileCatalog();
 
     private static bool Empty(string? s) => string.IsNullOrWhiteSpace(s);
     private static bool Eq(string? a, string? b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);

@@ -8,7 +8,7 @@ namespace AppDashboard.Services.Troubleshooting;
 /// is never refused. Pure data: no interface, so this is unit-testable.
 /// <para>
 /// <see cref="IsReference"/> marks a card with nothing to diagnose, such as a
-/// reference link. Defaulted false so existing callers need no change.
+/// reference link. Defaults to false.
 /// </para>
 /// </summary>
 public sealed record FixPlan(

@@ -39,11 +39,11 @@ public static class FixRunner
     /// </summary>
     public static Task<FixResult> ApplyAsync(FixDescriptor descriptor, CancellationToken ct = default)
     {
-        var fitness = descriptor.Validate();
-        if (fitness != null)
+        var error = descriptor.Validate();
+        if (error != null)
         {
-            Logger.Warn("Refused an incoherent fix descriptor: " + fitness, "Fix");
-            return Task.FromResult(FixResult.Fail(fitness));
+            Logger.Warn("Refused an incoherent fix descriptor: " + error, "Fix");
+            return Task.FromResult(FixResult.Fail(error));
         }
 
         // A dry run always stays in this process, even for a kind that needs administrator rights,
@@ -186,8 +186,8 @@ public static class FixRunner
     /// </summary>
     internal static FixResult RunElevatedSide(FixDescriptor descriptor)
     {
-        var fitness = descriptor.Validate();
-        if (fitness != null) return FixResult.Fail(fitness);
+        var error = descriptor.Validate();
+        if (error != null) return FixResult.Fail(error);
 
         if (descriptor.DryRun)
             return FixResult.Fail("A preview does not run with administrator rights.");
@@ -208,8 +208,8 @@ public static class FixRunner
         {
             // Validated again here because Dispatch is reached from both sides, and the elevated
             // side gets its descriptor from a command line.
-            var fitness = descriptor.Validate();
-            if (fitness != null) return FixResult.Fail(fitness);
+            var error = descriptor.Validate();
+            if (error != null) return FixResult.Fail(error);
 
             if (descriptor.Kind == FixKind.GuidedOnly)
                 return FixResult.Fail("This problem has no automatic fix.");
@@ -319,7 +319,7 @@ public static class FixRunner
         try
         {
             var cutoff = DateTime.UtcNow - StaleAfter;
-            foreach (var file in Directory.EnumerateFiles(FixDir, "*.result.json"))
+            foreach (var file in Directory.EnumerateFiles(FixDir, "*" + ResultSuffix))
             {
                 try
                 {

@@ -4,11 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using AppDashboard.Models;
-using Application = System.Windows.Application;
-using MessageBox = System.Windows.MessageBox;
-using MessageBoxButton = System.Windows.MessageBoxButton;
-using MessageBoxImage = System.Windows.MessageBoxImage;
-using MessageBoxResult = System.Windows.MessageBoxResult;
 
 namespace AppDashboard.Services.WebPortal;
 
@@ -318,7 +313,7 @@ public sealed class WebServer : IDisposable
     {
         // Malformed cookie headers can make the Cookies collection throw; that is treated as no
         // session.
-        try { return req.Cookies["cc_session"]?.Value; }
+        try { return req.Cookies[PortalAuth.CookieName]?.Value; }
         catch { return null; }
     }
 
@@ -329,7 +324,7 @@ public sealed class WebServer : IDisposable
         const string attributes = "; Path=/; HttpOnly; SameSite=Strict";
         // Max-Age=0 tells the browser to delete the cookie at once; the same attributes must be
         // repeated or the browser may keep the original.
-        var cookie = expire ? "cc_session=; Max-Age=0" + attributes : "cc_session=" + token + attributes;
+        var cookie = expire ? PortalAuth.CookieName + "=; Max-Age=0" + attributes : PortalAuth.CookieName + "=" + token + attributes;
         ctx.Response.Headers["Set-Cookie"] = cookie;
     }
 
