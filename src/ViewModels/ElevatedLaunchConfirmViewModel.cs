@@ -16,7 +16,7 @@ public sealed class ElevatedLaunchConfirmViewModel : ObservableObject
         ResolvedPath     = resolvedPath;
         Account          = account;
         TaskName         = taskName;
-        // Null arguments become an empty string, so ArgumentsVisibility and MechanismNote never
+        // Null arguments become an empty string, so ArgumentsVisibility and the Arguments row never
         // see null from this field.
         Arguments        = app.Arguments ?? "";
     }

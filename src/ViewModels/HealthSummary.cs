@@ -3,12 +3,12 @@ using AppDashboard.Models;
 namespace AppDashboard.ViewModels;
 
 /// <summary>
-/// The Health tile's pure strings, kept next to <see cref="RollupState"/>.
+/// The Health tile's <see cref="RollupState"/> with its title and sub-line text.
 /// </summary>
 public sealed record HealthSummary(RollupState State, string Title, string Sub)
 {
     /// <summary>
-    /// Statuses in.
+    /// Works out the Health tile from every app's status and the maintenance flag.
     /// <list type="bullet">
     ///   <item>Empty configuration is its own guidance line; maintenance overrides every per-app
     ///   verdict. Otherwise the rollup is <see cref="RollupState.Failed"/> if any app is

@@ -399,7 +399,7 @@ public sealed class MainViewModel : ObservableObject, Services.WebPortal.IPortal
     private int HealthyInstalled => _installedFindings.Count(f => !f.NeedsAttention);
     /// <summary>
     /// Folded ports count as ready here because their problem is shown on the printer row. Example:
-    /// 5 ports, 1 needing attention, 2 folded gives 4 + 2 = 6 ready.
+    /// 5 ports, 3 needing attention of which 2 are folded, gives 2 + 2 = 4 ready.
     /// </summary>
     private int HealthyLabel => _labelFindings.Count(f => !f.NeedsAttention) + _labelFoldedCount;
 
@@ -735,12 +735,11 @@ public sealed class MainViewModel : ObservableObject, Services.WebPortal.IPortal
 
     private async Task RemoveAppAsync(ManagedAppViewModel vm)
     {
-        // Retire the elevation task first so it is not left behind.
+        // Retire the elevation task first, while the app's Id and name are still in hand for the
+        // task name and the messages, so it is not left behind.
         if (vm.Model.NeedsAdmin)
             await RemoveElevatedTaskAsync(vm.Model, "it was removed from the dashboard");
 
-        // The scheduled task is retired before the app leaves the config, while its Id and name
-        // are still in hand for the task name and the messages.
         Supervisor.StopDetached(vm.Runtime);
         _runtimes.Remove(vm.Runtime);
         _config.Apps.Remove(vm.Model);
@@ -968,7 +967,7 @@ public sealed class MainViewModel : ObservableObject, Services.WebPortal.IPortal
             AppDashboard.Services.WebPortal.PortalNetwork.DisableLan(priorPort);
         }
 
-        (Application.Current as App)?.ApplyPortalSettings(!string.IsNullOrEmpty(editor.PendingNewPassword));
+        (Application.Current as App)?.ApplyPortalSettings(!string.IsNullOrEmpty(editor.PendingPortalPassword));
     }
 
     /// <summary>Commit the schedule, and say so when routines that need administrator rights
@@ -1016,9 +1015,9 @@ public sealed class MainViewModel : ObservableObject, Services.WebPortal.IPortal
 
     private IReadOnlyList<string> BuildServiceList()
     {
-        // Item2 of each discovered service is the name put in the list. Dependency names from apps
-        // are added, so a dependency on a service not installed here can still be chosen.
-        var discovered = _svc.ListServices().Select(s => s.Item2);
+        // Each discovered service gives its service name, not its display name. Dependency names
+        // from apps are added, so a dependency on a service not installed here can still be chosen.
+        var discovered = _svc.ListServices().Select(s => s.Name);
         var fromApps = _config.Apps.SelectMany(a => a.Dependencies.Select(d => d.ServiceName));
         return discovered.Concat(fromApps)
             .Where(n => !string.IsNullOrWhiteSpace(n))

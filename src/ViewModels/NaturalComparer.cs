@@ -25,14 +25,14 @@ public sealed class NaturalComparer : IComparer<string>
             // is larger, while "007" equals "7".
             if (char.IsDigit(x[i]) && char.IsDigit(y[j]))
             {
-                int ia = i, jb = j;
+                int xStart = i, yStart = j;
                 while (i < x.Length && char.IsDigit(x[i])) i++;
                 while (j < y.Length && char.IsDigit(y[j])) j++;
 
-                var an = x.AsSpan(ia, i - ia).TrimStart('0');
-                var bn = y.AsSpan(jb, j - jb).TrimStart('0');
-                if (an.Length != bn.Length) return an.Length - bn.Length;
-                var n = an.SequenceCompareTo(bn);
+                var xDigits = x.AsSpan(xStart, i - xStart).TrimStart('0');
+                var yDigits = y.AsSpan(yStart, j - yStart).TrimStart('0');
+                if (xDigits.Length != yDigits.Length) return xDigits.Length - yDigits.Length;
+                var n = xDigits.SequenceCompareTo(yDigits);
                 if (n != 0) return n;
             }
             else

@@ -10,34 +10,34 @@ namespace AppDashboard.ViewModels;
 /// </summary>
 public sealed class PrinterRowViewModel : ObservableObject
 {
-    private readonly PrinterFinding _f;
+    private readonly PrinterFinding _finding;
 
     /// <param name="affected">The label ports printing through this printer, when it needs attention.</param>
     public PrinterRowViewModel(PrinterFinding finding, Action<PrinterFinding> troubleshoot,
         IReadOnlyList<string>? affected)
     {
-        _f = finding;
+        _finding = finding;
         AffectedText = affected is { Count: > 0 } ? $"Used for label printing by {InWords(affected)}." : "";
         TroubleshootCommand = new RelayCommand(() => troubleshoot(finding));
     }
 
-    public string Name => _f.DisplayName;
+    public string Name => _finding.DisplayName;
 
-    public string Headline => _f.Headline;
+    public string Headline => _finding.Headline;
 
     /// <summary>The finding's own short label when it has one, otherwise the state in words.</summary>
-    public string StateLabel => _f.ShortLabel ?? _f.State switch
+    public string StateLabel => _finding.ShortLabel ?? _finding.State switch
     {
         PrinterState.Ok => "Ready",
         PrinterState.NotInstalled => "Not installed",
         PrinterState.Offline => "Offline",
-        PrinterState.Error => _f.Advisory ? "Heads up" : "Error",
+        PrinterState.Error => _finding.Advisory ? "Heads up" : "Error",
         PrinterState.Unreachable => "Not answering",
         _ => "Unknown",
     };
 
     /// <summary>Higher is more serious; rows are ordered by it. Not working 2, advisory 1, fine 0.</summary>
-    public int Severity => !_f.NeedsAttention ? 0 : _f.Advisory ? 1 : 2;
+    public int Severity => !_finding.NeedsAttention ? 0 : _finding.Advisory ? 1 : 2;
 
     private Tone Tone => Severity switch
     {

@@ -29,7 +29,7 @@ public sealed class SettingsViewModel : ObservableObject
         _portalPort = s.WebPortalPort;
         _portalAllowLan = s.WebPortalAllowLan;
         // Only whether a hash exists is kept; the stored hash itself never reaches the edit
-        // fields, and a new password goes through PendingNewPassword.
+        // fields, and a new password goes through PendingPortalPassword.
         PortalHasPassword = !string.IsNullOrEmpty(s.WebPortalPasswordHash);
         _desktopNotifications = s.DesktopNotifications;
         _emailAlertsEnabled = s.EmailAlertsEnabled;
@@ -67,7 +67,7 @@ public sealed class SettingsViewModel : ObservableObject
     public event Action<bool>? RequestClose;
 
     // New passwords typed in the UI; written to the settings by ApplyTo.
-    public string? PendingNewPassword { get; set; }
+    public string? PendingPortalPassword { get; set; }
     public string? PendingSmtpPassword { get; set; }
     /// <summary>
     /// Tells the UI whether a saved password exists without exposing it; the value is set once when
@@ -132,7 +132,7 @@ public sealed class SettingsViewModel : ObservableObject
         s.WebPortalAllowLan = WebPortalAllowLan;
         // An empty or null pending password leaves the existing portal password as it is; there is
         // no way to clear it from here.
-        if (!string.IsNullOrEmpty(PendingNewPassword)) Services.WebPortal.PortalAuth.SetPassword(s, PendingNewPassword);
+        if (!string.IsNullOrEmpty(PendingPortalPassword)) Services.WebPortal.PortalAuth.SetPassword(s, PendingPortalPassword);
         s.DesktopNotifications = DesktopNotifications;
         s.EmailAlertsEnabled = EmailAlertsEnabled;
         // Null is treated as empty before trimming, so a cleared field is saved as "" and never as

@@ -15,24 +15,24 @@ namespace AppDashboard.ViewModels
     /// </summary>
     public sealed class ProblemRowViewModel
     {
-        private readonly Problem _p;
+        private readonly Problem _problem;
 
-        public ProblemRowViewModel(Problem p, Action<Problem> fix)
+        public ProblemRowViewModel(Problem problem, Action<Problem> fix)
         {
-            _p = p;
+            _problem = problem;
             // The command captures this row's Problem, so the hub's handler receives the finding
             // that was clicked. The row holds no fix logic of its own.
-            FixCommand = new RelayCommand(() => fix(p));
+            FixCommand = new RelayCommand(() => fix(problem));
         }
 
-        public string Title => _p.Title;
-        public string Detail => _p.Detail;
+        public string Title => _problem.Title;
+        public string Detail => _problem.Detail;
 
         /// <summary>
         /// Any severity other than Advisory or Reference, including one added later, maps to Crit.
         /// An unrecognised finding therefore reads as broken rather than fine.
         /// </summary>
-        private Tone Tone => _p.Severity switch
+        private Tone Tone => _problem.Severity switch
         {
             ProblemSeverity.Advisory => Tone.Warn,
             ProblemSeverity.Reference => Tone.Neutral,
@@ -48,7 +48,7 @@ namespace AppDashboard.ViewModels
         /// The state spelled out. The brush above is decoration on top of it, so a reader who
         /// cannot see the colour - or does not see a colour at all - still gets this.
         /// </summary>
-        public string SeverityLabel => _p.Severity switch
+        public string SeverityLabel => _problem.Severity switch
         {
             ProblemSeverity.Advisory => "Heads up",
             ProblemSeverity.Reference => "Reference",

@@ -12,8 +12,8 @@ public partial class AppEditorWindow : Window
     }
 
     /// <summary>
-    /// Caps height at 92% of the work area. The view model closes the dialog by setting
-    /// DialogResult.
+    /// Caps height at 92% of the work area. The view model closes the dialog through RequestClose,
+    /// which sets DialogResult.
     /// </summary>
     private void OnLoaded(object sender, RoutedEventArgs e)
     {

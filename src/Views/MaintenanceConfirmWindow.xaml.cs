@@ -7,7 +7,7 @@ public partial class MaintenanceConfirmWindow : Window
     public MaintenanceConfirmWindow()
     {
         InitializeComponent();
-        Loaded += (_, _) => CancelBtn.Focus();   // safe default: focus Cancel, never the way in
+        Loaded += (_, _) => CancelBtn.Focus();   // safe default: focus Cancel, so Enter never turns maintenance on
     }
 
     /// <summary>

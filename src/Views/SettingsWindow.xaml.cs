@@ -24,7 +24,7 @@ public partial class SettingsWindow : Window
             {
                 if (result)
                 {
-                    vm.PendingNewPassword  = PortalPassword.Password;
+                    vm.PendingPortalPassword = PortalPassword.Password;
                     vm.PendingSmtpPassword = SmtpPassword.Password;
                 }
                 DialogResult = result;
@@ -79,8 +79,7 @@ public partial class SettingsWindow : Window
 
     private bool ShowRoutineEditor(RoutineEditorViewModel editor)
     {
-        var w = new RoutineEditorWindow { DataContext = editor, Owner = this };
-        return w.ShowDialog() == true;
+        return new RoutineEditorWindow { DataContext = editor, Owner = this }.ShowDialog() == true;
     }
 
     private void SendTest_Click(object sender, RoutedEventArgs e)
